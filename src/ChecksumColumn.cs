@@ -121,7 +121,7 @@ namespace Obdara
                 _one.Release();
                 job.Finished = DateTime.Now;
                 // Cancellation takes precedence over failures when the final state is chosen.
-                job.State = job.CancelRequested ? JobState.Cancelled
+                job.State = job.CancelRequested ? JobState.Canceled
                     : failed > 0 ? JobState.Failed : JobState.Done;
                 queue.Notify(job);
             }

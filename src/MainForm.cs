@@ -1144,7 +1144,7 @@ namespace Obdara
 		private void OnJobChanged(TransferJob job)
 		{
 			// A newly queued job brings up a hidden queue.
-			if (job.State == JobState.Pending && _outer.Panel2Collapsed) ShowQueue(true);
+			if (job.State == JobState.Waiting && _outer.Panel2Collapsed) ShowQueue(true);
 			_queuePanel.RefreshNow();
 			if (job.Kind != JobKind.Checksum)
 			{

@@ -235,8 +235,8 @@ namespace Obdara
                     Set(it, 2, j.DestDir);
                     Set(it, 3, Percent(j).ToString());
                     // Queued jobs show blank counts.
-                    Set(it, 4, j.State == JobState.Queued ? "" : (j.DoneFiles + " / " + j.TotalFiles));
-                    Set(it, 5, j.State == JobState.Queued ? "" : (Fmt.Size(j.DoneBytes) + " / " + Fmt.Size(j.TotalBytes)));
+                    Set(it, 4, j.State == JobState.Waiting ? "" : (j.DoneFiles + " / " + j.TotalFiles));
+                    Set(it, 5, j.State == JobState.Waiting ? "" : (Fmt.Size(j.DoneBytes) + " / " + Fmt.Size(j.TotalBytes)));
                     // The speed is truncated to whole bytes for display.
                     Set(it, 6, j.State == JobState.Running && j.Speed > 0 ? Fmt.Size((long)j.Speed) + "/s" : "");
                     Set(it, 7, remaining);
@@ -248,7 +248,7 @@ namespace Obdara
                     {
                         active++; totalLeft += (j.TotalBytes - j.DoneBytes); totalSpeed += j.Speed;
                     }
-                    if (j.State == JobState.Queued) waiting++;
+                    if (j.State == JobState.Waiting) waiting++;
                 }
                 // barre de résumé
                 string summary = "";

@@ -31,6 +31,8 @@ namespace Obdara
         public const int ScopeTree = 1;
         public const int ScopeComputer = 2;
 
+        public SearchForm(string folder, int scope, Action<string> open) : base("Recherche", 820, 560) { }
+
         private static void EnsureIndex()
         {
             // A build is started only when there is no index yet, or when the last build ended
