@@ -743,7 +743,7 @@ namespace Obdara
 					if (MessageBox.Show(this, msg, Lang.T("Mise à jour", "Update"),
 						MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
 					{
-						try { Process.Start("https://downloads.example/filemanager/"); } catch { }
+						try { Process.Start(UpdateCheck.Page); } catch { }
 					}
 					else Settings.Set("UpdateSkipped", latest);
 				}, scheduler);

@@ -1,0 +1,48 @@
+using System;
+using Xunit;
+
+namespace Obdara.Tests
+{
+    public class HelpersTests
+    {
+        [Fact]
+        public void SettingsComeBackAfterSaveAndLoad()
+        {
+            Settings.Set("History", "C:\\a\u001fD:\\b");
+            Settings.Set("Visits", "C:\\a\u001e3\u001fD:\\b\u001e1");
+            Settings.Set("Panes", 3);
+            Settings.Set("Dark", true);
+            Settings.Set("Gone", "x");
+            Settings.Set("Gone", null);
+            Settings.Save();
+            Settings.Set("Panes", 1);
+            Settings.Load();
+            Assert.Equal("C:\\a\u001fD:\\b", Settings.Get("History"));
+            Assert.Equal("C:\\a\u001e3\u001fD:\\b\u001e1", Settings.Get("Visits"));
+            Assert.Equal(3, Settings.GetInt("Panes", 2));
+            Assert.True(Settings.GetBool("Dark", false));
+            Assert.Null(Settings.Get("Gone"));
+            Assert.Equal("def", Settings.Get("NoSuchKey", "def"));
+            Assert.Equal(7, Settings.GetInt("History", 7));
+        }
+
+        [Fact]
+        public void SizesReadBackBySearchFiltersInBothLanguages()
+        {
+            try
+            {
+                Lang.En = false;
+                Assert.Equal("512 o", Fmt.Size(512));
+                Assert.Equal("1,5 Ko", Fmt.Size(1536));
+                Assert.Equal("2 Go", Fmt.Size(2L << 30));
+                // le filtre size: de la recherche relit l'unité affichée
+                Assert.Equal(1536, SearchQuery.Parse("size:>=" + Fmt.Size(1536).Replace(" ", ""), DateTime.Now).MinSize);
+                Lang.En = true;
+                Assert.Equal("1.5 MB", Fmt.Size(1536 * 1024));
+                Assert.Equal("1:05", Fmt.Duration(TimeSpan.FromSeconds(65)));
+                Assert.Equal("26:00:05", Fmt.Duration(TimeSpan.FromHours(26).Add(TimeSpan.FromSeconds(5))));
+            }
+            finally { Lang.En = false; }
+        }
+    }
+}
