@@ -1,0 +1,179 @@
+/* Stand-in for shell32.dll and shlwapi.dll on Linux: SHFileOperationW (delete to the freedesktop
+ * trash unless FOF_ALLOWUNDO is absent, copy, move), SHGetKnownFolderPath (Downloads = ~/Downloads),
+ * SHGetFileInfoW's type and display names (no system image list: icon requests fail),
+ * StrCmpLogicalW; the shell's item objects (SHParseDisplayName, SHBindTo*, SHCreateItemFromParsingName)
+ * answer E_NOTIMPL. */
+#define _GNU_SOURCE
+#include "win32.h"
+#include <errno.h>
+#include <fcntl.h>
+#include <libgen.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+#include <time.h>
+#include <unistd.h>
+#include <wctype.h>
+
+typedef struct
+{
+    HANDLE hwnd;
+    uint32_t func;
+    const WCHAR *from, *to;
+    uint16_t flags;
+    BOOL aborted;
+    void *mappings;
+    const WCHAR *title;
+} SHFILEOPSTRUCTW;
+
+static void mkdirs(char *path)
+{
+    for (char *p = path + 1; *p; p++)
+        if (*p == '/') { *p = 0; mkdir(path, 0777); *p = '/'; }
+    mkdir(path, 0777);
+}
+
+/* Moves a name into $XDG_DATA_HOME/Trash (files/ and info/NAME.trashinfo, the freedesktop layout). */
+static int trash(const char *path)
+{
+    const char *data = getenv("XDG_DATA_HOME"), *home = getenv("HOME");
+    char *files, *info, *base = strdup(path), *full = realpath(path, NULL);
+    if (!full) { free(base); return w32_error(errno, path); }
+    if (data && *data) asprintf(&files, "%s/Trash/files", data); else asprintf(&files, "%s/.local/share/Trash/files", home ? home : "/tmp");
+    asprintf(&info, "%.*s/info", (int)(strlen(files) - 6), files);
+    mkdirs(files);
+    mkdirs(info);
+    char *name = NULL, *target = NULL, *note = NULL;
+    int fd = -1;
+    for (int n = 1; fd < 0 && n < 10000; n++)
+    {
+        free(name); free(target); free(note);
+        if (n == 1) name = strdup(basename(base)); else asprintf(&name, "%s.%d", basename(base), n);
+        asprintf(&target, "%s/%s", files, name);
+        asprintf(&note, "%s/%s.trashinfo", info, name);
+        if (access(target, F_OK) != 0) fd = open(note, O_WRONLY | O_CREAT | O_EXCL, 0600);
+    }
+    char when[32];
+    time_t now = time(NULL);
+    strftime(when, sizeof when, "%Y-%m-%dT%H:%M:%S", localtime(&now));
+    dprintf(fd, "[Trash Info]\nPath=%s\nDeletionDate=%s\n", full, when);
+    close(fd);
+    int err = w32_move(path, target);
+    if (err) unlink(note);
+    free(name); free(target); free(note); free(files); free(info); free(base); free(full);
+    return err;
+}
+
+/* FO_MOVE 1, FO_COPY 2, FO_DELETE 3; FOF_MULTIDESTFILES 1, FOF_ALLOWUNDO 0x40. No dialog here. */
+int SHFileOperationW(SHFILEOPSTRUCTW *op)
+{
+    int err = 0;
+    const WCHAR *to = op->to;
+    op->aborted = 0;
+    for (const WCHAR *from = op->from; !err && *from; )
+    {
+        char *src = w32_path(from), *dst = NULL;
+        while (*from++) ;
+        if (op->func == 3) err = !w32_writable(src) ? 5 : (op->flags & 0x40) ? trash(src) : w32_remove_tree(src);
+        else if (op->func == 1 || op->func == 2)
+        {
+            char *folder = w32_path(to), *copy = strdup(src);
+            if (op->flags & 1) { dst = folder; while (*to++) ; }
+            else { mkdirs(folder); asprintf(&dst, "%s/%s", folder, basename(copy)); free(folder); }
+            free(copy);
+            if (strcmp(src, dst)) err = op->func == 1 ? w32_move(src, dst) : w32_copy_tree(src, dst);
+        }
+        else err = 87;
+        free(src);
+        free(dst);
+    }
+    errno = err;
+    return err;
+}
+
+static const GUID FOLDERID_Downloads = { 0x374DE290, 0x123F, 0x4565, { 0x91, 0x64, 0x39, 0xC4, 0x92, 0x5E, 0x46, 0x7B } };
+
+/* The path is malloc'd: Mono's Marshal.FreeCoTaskMem frees it with free(). */
+HRESULT SHGetKnownFolderPath(const GUID *id, DWORD flags, HANDLE token, WCHAR **path)
+{
+    *path = NULL;
+    if (memcmp(id, &FOLDERID_Downloads, sizeof *id)) return E_INVALIDARG;
+    char *p;
+    struct stat st;
+    asprintf(&p, "%s/Downloads", getenv("HOME") ? getenv("HOME") : "");
+    HRESULT hr = stat(p, &st) == 0 && S_ISDIR(st.st_mode) ? S_OK : (HRESULT)0x80070002;  /* FILE_NOT_FOUND */
+    if (hr == S_OK) { *path = malloc(4096 * sizeof(WCHAR)); w32_wide(p, *path, 4096); }
+    free(p);
+    return hr;
+}
+
+typedef struct
+{
+    HANDLE icon;
+    int index;
+    DWORD attrs;
+    WCHAR display[260], type[80];
+} SHFILEINFOW;
+
+/* SHGFI_ICON 0x100, DISPLAYNAME 0x200, TYPENAME 0x400, SYSICONINDEX 0x4000, USEFILEATTRIBUTES 0x10. */
+uintptr_t SHGetFileInfoW(const WCHAR *name, DWORD attrs, SHFILEINFOW *info, uint32_t size, uint32_t flags)
+{
+    char *p = w32_path(name);
+    struct stat st;
+    int found = stat(p, &st) == 0, dir = flags & 0x10 ? (attrs & FILE_ATTRIBUTE_DIRECTORY) != 0 : found && S_ISDIR(st.st_mode);
+    if (!(flags & 0x10) && !found) { free(p); return 0; }
+    memset(info, 0, sizeof *info);
+    info->index = -1;
+    if (flags & 0x200)
+    {
+        size_t n = strlen(p);
+        while (n > 1 && p[n - 1] == '/') p[--n] = 0;
+        char *slash = strrchr(p, '/');
+        w32_wide(slash && slash[1] ? slash + 1 : p, info->display, 260);
+    }
+    if (flags & 0x400)
+    {
+        char type[80], *slash = strrchr(p, '/'), *dot = strrchr(slash ? slash + 1 : p, '.');
+        if (dir) strcpy(type, "File folder");
+        else if (dot && dot[1] && strlen(dot) < 60)
+        {
+            int i = 0;
+            for (const char *c = dot + 1; *c; c++) type[i++] = *c >= 'a' && *c <= 'z' ? *c - 32 : *c;
+            strcpy(type + i, " File");
+        }
+        else strcpy(type, "File");
+        w32_wide(type, info->type, 80);
+    }
+    free(p);
+    return flags & 0x4100 ? 0 : 1;
+}
+
+/* Digits compare as numbers ("2" before "10"), the rest without case. */
+int StrCmpLogicalW(const WCHAR *a, const WCHAR *b)
+{
+    while (*a && *b)
+    {
+        if (*a >= '0' && *a <= '9' && *b >= '0' && *b <= '9')
+        {
+            while (*a == '0') a++;
+            while (*b == '0') b++;
+            const WCHAR *x = a, *y = b;
+            while (*x >= '0' && *x <= '9') x++;
+            while (*y >= '0' && *y <= '9') y++;
+            if (x - a != y - b) return x - a < y - b ? -1 : 1;
+            for (; a < x; a++, b++) if (*a != *b) return *a < *b ? -1 : 1;
+            continue;
+        }
+        wint_t c = towlower(*a), d = towlower(*b);
+        if (c != d) return c < d ? -1 : 1;
+        a++, b++;
+    }
+    return *a ? 1 : *b ? -1 : 0;
+}
+
+HRESULT SHParseDisplayName(const WCHAR *name, void *bind, void **pidl, DWORD in, DWORD *out) { *pidl = NULL; if (out) *out = 0; return E_NOTIMPL; }
+HRESULT SHBindToParent(void *pidl, const GUID *iid, void **ppv, void **last) { *ppv = NULL; if (last) *last = NULL; return E_NOTIMPL; }
+HRESULT SHBindToObject(void *folder, void *pidl, void *bind, const GUID *iid, void **ppv) { *ppv = NULL; return E_NOTIMPL; }
+void ILFree(void *pidl) { }
+HRESULT SHCreateItemFromParsingName(const WCHAR *path, void *bind, const GUID *iid, void **ppv) { *ppv = NULL; return E_NOTIMPL; }
