@@ -31,7 +31,49 @@ namespace Obdara
         public const int ScopeTree = 1;
         public const int ScopeComputer = 2;
 
-        public SearchForm(string folder, int scope, Action<string> open) : base("Recherche", 820, 560) { }
+        public SearchForm(string folder, int scope, Action<string> open)
+            : base(Lang.T("Recherche", "Search"), 820, 560)
+        {
+            _folder = folder;
+            _query = Box(Lang.T("Rechercher", "Search for"), 280);
+            // The combo's index is the scope. Without a folder (from This PC) only the whole
+            // computer can be searched.
+            _scope = Combo(Lang.T("Où", "Where"), 220, Lang.T("Ce dossier", "This folder"),
+                Lang.T("Ce dossier et ses sous-dossiers", "This folder and subfolders"), Lang.T("Tous les disques", "All drives"));
+            _scope.SelectedIndex = folder == null ? ScopeComputer : scope;
+            _scope.Enabled = folder != null;
+            _similar = Check(Lang.T("Approchants ≈", "Similar matches ≈"));
+            EndRow();
+            Caption(Lang.T("Filtres : *.jpg  ext:pdf;docx  type:image  size:>10mo  dm:semaine  content:texte  file:  folder:  dossier\\nom  ' en tête = sans approchants",
+                "Filters: *.jpg  ext:pdf;docx  type:image  size:>10mb  dm:week  content:text  file:  folder:  folder\\name  leading ' = no similar"));
+            Column(Lang.T("Nom", "Name"), 250);
+            Column(Lang.T("Dossier", "Folder"), 320);
+            Column(Lang.T("Taille", "Size"), 90, true);
+            Column(Lang.T("Modifié le", "Modified"), 130);
+
+            // Typing restarts the search once the keys pause.
+            _typing = new Timer { Interval = 400 };
+            _typing.Tick += delegate { Restart(); };
+            _query.TextChanged += delegate { _typing.Stop(); _typing.Start(); };
+            _scope.SelectedIndexChanged += delegate { Restart(); };
+            _similar.CheckedChanged += delegate { Restart(); };
+            // Started by Restart while the computer-wide index is still being built: shows its
+            // progress, then searches again once it is complete.
+            _indexing = new Timer { Interval = 1000 };
+            _indexing.Tick += delegate
+            {
+                if (_index.Complete) Restart();
+                else Status.Text = _summary + Lang.T("   •   indexation… ", "   •   indexing… ") + _index.Count;
+            };
+            FormClosed += delegate { _typing.Dispose(); _indexing.Dispose(); };
+
+            // Tag holds the full path; MainForm opens its folder with the file selected.
+            void Open() { if (List.SelectedItems.Count > 0) open((string)List.SelectedItems[0].Tag); }
+            List.DoubleClick += delegate { Open(); };
+            List.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.Handled = true; Open(); } };
+            BottomButton(Lang.T("Ouvrir l'emplacement", "Open location"), Open);
+            BottomButton(Lang.T("Fermer", "Close"), Close);
+        }
 
         private static void EnsureIndex()
         {
