@@ -23,7 +23,7 @@ namespace Obdara
         public TransferQueue Queue;
 
         // largeurs par défaut : Nom, Date, Type, Taille, Checksum (masquée au départ)
-        static readonly int[] Widths = { 300, 150, 150, 100, 260 };
+        static readonly int[] Widths = { 240, 130, 110, 90, 260 };
         static readonly FileAttributes Cloud = (FileAttributes)0x00442400;   // comme l'aperçu : fichier dans le nuage
         readonly AddressBar _address = new AddressBar { Dock = DockStyle.Fill };
         readonly TextBox _filter = new TextBox { BorderStyle = BorderStyle.None, BackColor = Ui.Back, ForeColor = Ui.Fore, Font = Ui.Font };
@@ -185,10 +185,13 @@ namespace Obdara
         // ---- chargement ------------------------------------------------------
         /// <summary>Charge une page hors du fil de l'interface. fresh = nouvelle page ; false =
         /// la même relue, sélection et curseur gardés. select : l'élément à sélectionner.</summary>
-        public void Navigate(string path, bool fresh, string select = null) { _ = LoadPage(path, fresh, select, false); }
+        public void Navigate(string path, bool fresh, string select = null) { Go(path, fresh, select, false); }
 
         /// <summary>Relit la page ; force recalcule aussi la taille des dossiers.</summary>
-        public void Reload(bool force) { if (_path != null) _ = LoadPage(_path, false, null, force); }
+        public void Reload(bool force) { if (_path != null) Go(_path, false, null, force); }
+
+        // les erreurs d'après le chargement remontent au fil de l'interface
+        async void Go(string path, bool fresh, string select, bool force) { await LoadPage(path, fresh, select, force); }
 
         async Task<bool> LoadPage(string path, bool fresh, string select, bool force)
         {
@@ -541,7 +544,7 @@ namespace Obdara
             string to = Path.Combine(Path.GetDirectoryName(e.FullPath), name);
             if (!Native.MoveFileEx(e.FullPath, to, 0)) { Warn(new Win32Exception(Marshal.GetLastWin32Error()).Message); return; }
             DirSizes.Invalidate(e.FullPath);
-            _ = LoadPage(_path, false, to, false);
+            Go(_path, false, to, false);
         }
 
         /// <summary>Crée un dossier sous un nom libre, puis le renomme sur place.</summary>
@@ -553,7 +556,7 @@ namespace Obdara
             try { Directory.CreateDirectory(full); }
             catch (Exception ex) { Warn(ex.Message); return; }
             _afterLoad = BeginRename;
-            _ = LoadPage(_path, false, full, false);
+            Go(_path, false, full, false);
         }
 
         public void DeleteSelected(bool permanent)
