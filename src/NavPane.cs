@@ -41,6 +41,8 @@ namespace Obdara
             };
             _tree.AfterSelect += (s, e) => { if (e.Action == TreeViewAction.ByKeyboard) NavigateRequested?.Invoke((string)e.Node.Tag); };
             Controls.Add(_tree);
+            // caché, le volet n'a pu faire défiler l'arbre jusqu'au dossier courant
+            VisibleChanged += delegate { if (Visible) _tree.SelectedNode?.EnsureVisible(); };
         }
 
         // un dossier, avec un enfant d'attente pour montrer le + avant la lecture
