@@ -36,6 +36,7 @@ namespace Obdara
         {
             _folder = folder;
             _query = Box(Lang.T("Rechercher", "Search for"), 280);
+            ActiveControl = _query;
             // The combo's index is the scope. Without a folder (from This PC) only the whole
             // computer can be searched.
             _scope = Combo(Lang.T("Où", "Where"), 220, Lang.T("Ce dossier", "This folder"),
@@ -44,8 +45,8 @@ namespace Obdara
             _scope.Enabled = folder != null;
             _similar = Check(Lang.T("Approchants ≈", "Similar matches ≈"));
             EndRow();
-            Caption(Lang.T("Filtres : *.jpg  ext:pdf;docx  type:image  size:>10mo  dm:semaine  content:texte  file:  folder:  dossier\\nom  ' en tête = sans approchants",
-                "Filters: *.jpg  ext:pdf;docx  type:image  size:>10mb  dm:week  content:text  file:  folder:  folder\\name  leading ' = no similar"));
+            Caption(Lang.T("Filtres : *.jpg  ext:pdf  type:image  size:>10mo  dm:semaine  content:texte  file:  folder:  dossier\\nom  'exact",
+                "Filters: *.jpg  ext:pdf  type:image  size:>10mb  dm:week  content:text  file:  folder:  folder\\name  'exact"));
             Column(Lang.T("Nom", "Name"), 250);
             Column(Lang.T("Dossier", "Folder"), 320);
             Column(Lang.T("Taille", "Size"), 90, true);
