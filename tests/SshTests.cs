@@ -1,0 +1,66 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Obdara.Tests
+{
+    [Collection("sshd")]
+    public class SshTests
+    {
+        private readonly SshServer _server;
+        public SshTests(SshServer server) { _server = server; }
+
+        // Texte de l'écran du terminal (ses cellules sont privées)
+        static string Screen(TerminalControl t)
+        {
+            var rows = (Array)typeof(TerminalControl).GetField("_scr", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(t);
+            var ch = rows.GetType().GetElementType().GetElementType().GetField("Ch");
+            return string.Join("\n", rows.Cast<Array>().Select(r => new string(r.Cast<object>().Select(c => (char)ch.GetValue(c)).ToArray())));
+        }
+
+        static string WaitFor(TerminalControl t, string text)
+        {
+            for (int i = 0; i < 600 && !Screen(t).Contains(text); i++) { Application.DoEvents(); Thread.Sleep(25); }
+            return Screen(t);
+        }
+
+        static void Type(TerminalControl t, string keys) =>
+            typeof(TerminalControl).GetMethod("Emit", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(t, new object[] { keys });
+
+        SshTerminal Open(Form form, string address)
+        {
+            var ssh = new SshTerminal(SftpAddress.Parse(address, "ssh"), "") { Dock = DockStyle.Fill };
+            form.Controls.Add(ssh);
+            form.Show();
+            ssh.Start();
+            return ssh;
+        }
+
+        [Fact]
+        public void TerminalRunsACommandOnTheServer()
+        {
+            using (var form = new Form { Width = 700, Height = 400 })
+            {
+                var ssh = Open(form, _server.Address("ssh"));
+                Type(ssh.Terminal, "echo obdara$((6*7))\r");
+                Assert.Contains("obdara42", WaitFor(ssh.Terminal, "obdara42"));
+                Type(ssh.Terminal, "exit\r");
+                Assert.Contains("[SSH session ended]", WaitFor(ssh.Terminal, "[SSH session ended]"));
+            }
+        }
+
+        [Fact]
+        public void TerminalShowsWhySshFails()
+        {
+            using (var form = new Form())
+            {
+                var ssh = Open(form, "ssh://127.0.0.1:1");
+                var screen = WaitFor(ssh.Terminal, "[SSH session ended]");
+                Assert.Contains("Connection refused", screen);
+            }
+        }
+    }
+}
