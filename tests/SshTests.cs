@@ -30,6 +30,8 @@ namespace Obdara.Tests
         static void Type(TerminalControl t, string keys) =>
             typeof(TerminalControl).GetMethod("Emit", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(t, new object[] { keys });
 
+        static string Ended => Lang.T("[Session SSH terminée]", "[SSH session ended]");
+
         SshTerminal Open(Form form, string address)
         {
             var ssh = new SshTerminal(SftpAddress.Parse(address, "ssh"), "") { Dock = DockStyle.Fill };
@@ -48,7 +50,7 @@ namespace Obdara.Tests
                 Type(ssh.Terminal, "echo obdara$((6*7))\r");
                 Assert.Contains("obdara42", WaitFor(ssh.Terminal, "obdara42"));
                 Type(ssh.Terminal, "exit\r");
-                Assert.Contains("[SSH session ended]", WaitFor(ssh.Terminal, "[SSH session ended]"));
+                Assert.Contains(Ended, WaitFor(ssh.Terminal, Ended));
             }
         }
 
@@ -58,7 +60,7 @@ namespace Obdara.Tests
             using (var form = new Form())
             {
                 var ssh = Open(form, "ssh://127.0.0.1:1");
-                var screen = WaitFor(ssh.Terminal, "[SSH session ended]");
+                var screen = WaitFor(ssh.Terminal, Ended);
                 Assert.Contains("Connection refused", screen);
             }
         }
