@@ -16,7 +16,7 @@ namespace Obdara
         public SftpAddress Address;
         public string Password, Program, AskPassProgram;
 
-        // Ligne de « ls -la » : droits, liens, propriétaire, groupe, taille, date, nom
+        // Ligne de « ls -lan » : droits, liens, propriétaire, groupe, taille, date, nom
         static readonly Regex Line = new Regex(@"^(\S)\S{9}\S*\s+\S+\s+\S+\s+\S+\s+(\d+)\s+(\w{3} +\d+ +[\d:]+) (.*)$");
 
         public static string Join(string folder, string name) => folder.EndsWith("/") ? folder + name : folder + "/" + name;
@@ -32,7 +32,7 @@ namespace Obdara
 
         public (string Folder, List<SftpItem> Items) List(string folder, CancellationToken ct)
         {
-            var lines = Run(new[] { folder.Length > 0 ? "cd " + Quote(folder) : "", "pwd", "ls -la" }, ct).Split('\n');
+            var lines = Run(new[] { folder.Length > 0 ? "cd " + Quote(folder) : "", "pwd", "ls -lan" }, ct).Split('\n');
             var items = new List<SftpItem>();
             foreach (var l in lines)
             {
