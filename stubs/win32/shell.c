@@ -5,6 +5,7 @@
  * answer E_NOTIMPL. */
 #define _GNU_SOURCE
 #include "win32.h"
+#include <ctype.h>
 #include <errno.h>
 #include <fcntl.h>
 #include <libgen.h>
@@ -57,7 +58,10 @@ static int trash(const char *path)
     char when[32];
     time_t now = time(NULL);
     strftime(when, sizeof when, "%Y-%m-%dT%H:%M:%S", localtime(&now));
-    dprintf(fd, "[Trash Info]\nPath=%s\nDeletionDate=%s\n", full, when);
+    dprintf(fd, "[Trash Info]\nPath=");
+    for (const unsigned char *c = (const unsigned char *)full; *c; c++)     /* escaped as in a URL */
+        dprintf(fd, isalnum(*c) || strchr("/-._~", *c) ? "%c" : "%%%02X", *c);
+    dprintf(fd, "\nDeletionDate=%s\n", when);
     close(fd);
     int err = w32_move(path, target);
     if (err) unlink(note);
