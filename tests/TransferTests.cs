@@ -24,22 +24,22 @@ namespace Obdara.Tests
             return job;
         }
 
-        private string File(string dir, string name, string text)
+        private static string Make(string dir, string name, string text)
         {
             var path = Path.Combine(dir, name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            System.IO.File.WriteAllText(path, text);
+            File.WriteAllText(path, text);
             return path;
         }
 
         /// <summary>A folder with subfolders and a file, as on a pane: all of it arrives, dates kept.</summary>
         private string Tree()
         {
-            File(_src, "docs/a.txt", "aaa");
-            File(_src, "docs/sub/b.txt", "bb");
-            File(_src, "docs/sub/deep/c.txt", "c");
-            System.IO.File.SetLastWriteTime(Path.Combine(_src, "docs/sub/b.txt"), new DateTime(2020, 5, 1, 12, 0, 0));
-            return File(_src, "top.txt", "top");
+            Make(_src, "docs/a.txt", "aaa");
+            Make(_src, "docs/sub/b.txt", "bb");
+            Make(_src, "docs/sub/deep/c.txt", "c");
+            File.SetLastWriteTime(Path.Combine(_src, "docs/sub/b.txt"), new DateTime(2020, 5, 1, 12, 0, 0));
+            return Make(_src, "top.txt", "top");
         }
 
         [Fact]
@@ -48,10 +48,10 @@ namespace Obdara.Tests
             var top = Tree();
             var job = Run(JobKind.Copy, _dst, Path.Combine(_src, "docs"), top);
             Assert.Equal(JobState.Done, job.State);
-            Assert.Equal("bb", System.IO.File.ReadAllText(Path.Combine(_dst, "docs/sub/b.txt")));
-            Assert.Equal("c", System.IO.File.ReadAllText(Path.Combine(_dst, "docs/sub/deep/c.txt")));
-            Assert.Equal(new DateTime(2020, 5, 1, 12, 0, 0), System.IO.File.GetLastWriteTime(Path.Combine(_dst, "docs/sub/b.txt")));
-            Assert.True(System.IO.File.Exists(Path.Combine(_src, "docs/sub/deep/c.txt")));
+            Assert.Equal("bb", File.ReadAllText(Path.Combine(_dst, "docs/sub/b.txt")));
+            Assert.Equal("c", File.ReadAllText(Path.Combine(_dst, "docs/sub/deep/c.txt")));
+            Assert.Equal(new DateTime(2020, 5, 1, 12, 0, 0), File.GetLastWriteTime(Path.Combine(_dst, "docs/sub/b.txt")));
+            Assert.True(File.Exists(Path.Combine(_src, "docs/sub/deep/c.txt")));
             Assert.Equal((4, 9L), (job.DoneFiles, job.DoneBytes));
             Assert.Equal((4, 9L), (job.TotalFiles, job.TotalBytes));
         }
@@ -62,8 +62,8 @@ namespace Obdara.Tests
             var top = Tree();
             var job = Run(JobKind.Move, _dst, Path.Combine(_src, "docs"), top);
             Assert.Equal(JobState.Done, job.State);
-            Assert.Equal("c", System.IO.File.ReadAllText(Path.Combine(_dst, "docs/sub/deep/c.txt")));
-            Assert.Equal("top", System.IO.File.ReadAllText(Path.Combine(_dst, "top.txt")));
+            Assert.Equal("c", File.ReadAllText(Path.Combine(_dst, "docs/sub/deep/c.txt")));
+            Assert.Equal("top", File.ReadAllText(Path.Combine(_dst, "top.txt")));
             Assert.Empty(Directory.GetFileSystemEntries(_src));
         }
 
@@ -72,23 +72,23 @@ namespace Obdara.Tests
         {
             // The destination folder exists: no quick rename, the files move one by one.
             Tree();
-            File(_dst, "docs/old.txt", "old");
+            Make(_dst, "docs/old.txt", "old");
             var job = Run(JobKind.Move, _dst, Path.Combine(_src, "docs"));
             Assert.Equal(JobState.Done, job.State);
             Assert.Equal(new[] { "a.txt", "old.txt" }, Directory.GetFiles(Path.Combine(_dst, "docs")).Select(Path.GetFileName).OrderBy(n => n));
-            Assert.Equal("c", System.IO.File.ReadAllText(Path.Combine(_dst, "docs/sub/deep/c.txt")));
+            Assert.Equal("c", File.ReadAllText(Path.Combine(_dst, "docs/sub/deep/c.txt")));
             Assert.False(Directory.Exists(Path.Combine(_src, "docs")));
         }
 
         [Fact]
         public void ConflictsFollowTheAnswer()
         {
-            var a = File(_src, "a.txt", "new a");
-            var b = File(_src, "b.txt", "new b");
-            var c = File(_src, "c.txt", "new c");
-            File(_dst, "a.txt", "old a");
-            File(_dst, "b.txt", "old b");
-            var readOnly = File(_dst, "c.txt", "old c");
+            var a = Make(_src, "a.txt", "new a");
+            var b = Make(_src, "b.txt", "new b");
+            var c = Make(_src, "c.txt", "new c");
+            Make(_dst, "a.txt", "old a");
+            Make(_dst, "b.txt", "old b");
+            var readOnly = Make(_dst, "c.txt", "old c");
             new FileInfo(readOnly).IsReadOnly = true;
             ConflictInfo seen = null;
             _queue.ResolveConflict = (job, info) =>
@@ -100,49 +100,50 @@ namespace Obdara.Tests
             var done = Run(JobKind.Copy, _dst, a, b, c);
             Assert.Equal(JobState.Done, done.State);
             Assert.Equal((5L, 5L), (seen.SourceSize, seen.DestSize));
-            Assert.Equal("old a", System.IO.File.ReadAllText(Path.Combine(_dst, "a.txt")));
-            Assert.Equal("old b", System.IO.File.ReadAllText(Path.Combine(_dst, "b.txt")));
-            Assert.Equal("new b", System.IO.File.ReadAllText(Path.Combine(_dst, "b (2).txt")));
-            Assert.Equal("new c", System.IO.File.ReadAllText(readOnly));
+            Assert.Equal("old a", File.ReadAllText(Path.Combine(_dst, "a.txt")));
+            Assert.Equal("old b", File.ReadAllText(Path.Combine(_dst, "b.txt")));
+            Assert.Equal("new b", File.ReadAllText(Path.Combine(_dst, "b (2).txt")));
+            Assert.Equal("new c", File.ReadAllText(readOnly));
             Assert.Equal((3, 15L), (done.DoneFiles, done.DoneBytes));
         }
 
         [Fact]
         public void ConflictAppliedToAllOrCancelingTheJob()
         {
-            var files = new[] { "a.txt", "b.txt" }.Select(n => File(_src, n, "new")).ToArray();
-            foreach (var n in new[] { "a.txt", "b.txt" }) File(_dst, n, "old");
+            var files = new[] { "a.txt", "b.txt" }.Select(n => Make(_src, n, "new")).ToArray();
+            foreach (var n in new[] { "a.txt", "b.txt" }) Make(_dst, n, "old");
             var asked = 0;
             _queue.ResolveConflict = (job, info) => { asked++; info.ApplyToAll = true; return ConflictChoice.Replace; };
             Run(JobKind.Copy, _dst, files);
             Assert.Equal(1, asked);
-            Assert.Equal("new", System.IO.File.ReadAllText(Path.Combine(_dst, "b.txt")));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(_dst, "b.txt")));
 
             _queue.ResolveConflict = (job, info) => ConflictChoice.CancelJob;
             var canceled = Run(JobKind.Move, _dst, files);
             Assert.Equal(JobState.Canceled, canceled.State);
-            Assert.True(files.All(System.IO.File.Exists));
+            Assert.True(files.All(File.Exists));
         }
 
         [Fact]
         public void CancelStopsTheCopyAndLeavesNoPartialFile()
         {
             var big = Path.Combine(_src, "big.bin");
-            using (var f = System.IO.File.Create(big)) f.SetLength(200L << 20);
+            using (var f = File.Create(big)) f.SetLength(1L << 30);
             var job = _queue.Enqueue(JobKind.Copy, new[] { big }, _dst);
             for (var i = 0; i < 1000 && job.DoneBytes == 0; i++) Thread.Sleep(5);
             _queue.Cancel(job);
             for (var i = 0; i < 1000 && !job.IsFinished; i++) Thread.Sleep(20);
             Assert.Equal(JobState.Canceled, job.State);
             Assert.True(job.DoneBytes < job.TotalBytes);
-            Assert.False(System.IO.File.Exists(Path.Combine(_dst, "big.bin")));
+            Assert.False(File.Exists(Path.Combine(_dst, "big.bin")));
+            File.Delete(big);
         }
 
         [Fact]
         public void ReadOnlyDestinationFailsAsAccessDenied()
         {
-            var a = File(_src, "a.txt", "aaa");
-            File(_src, "docs/b.txt", "b");
+            var a = Make(_src, "a.txt", "aaa");
+            Make(_src, "docs/b.txt", "b");
             var locked = Path.Combine(_dst, "locked");
             Directory.CreateDirectory(locked);
             chmod(locked, 0x140); // r-x------
@@ -160,7 +161,7 @@ namespace Obdara.Tests
         [Fact]
         public void MoveInPlaceDoesNothing()
         {
-            var a = File(_src, "a.txt", "a");
+            var a = Make(_src, "a.txt", "a");
             var job = Run(JobKind.Move, _src, a);
             Assert.Equal((JobState.Done, 0), (job.State, job.TotalFiles));
             Assert.Equal(new[] { a }, Directory.GetFiles(_src));
@@ -169,7 +170,7 @@ namespace Obdara.Tests
         [Fact]
         public void CopyBesideItselfGetsCopySuffix()
         {
-            var a = File(_src, "a.txt", "a");
+            var a = Make(_src, "a.txt", "a");
             Run(JobKind.Copy, _src, a);
             Run(JobKind.Copy, _src, a);
             var copy = Lang.T(" - Copie", " - Copy");
@@ -182,7 +183,7 @@ namespace Obdara.Tests
         {
             // The rule is written for Windows paths, so the destination is given with '\' as the pane
             // would on Windows; the stand-in takes '\' as a separator.
-            File(_src, "docs/sub/b.txt", "b");
+            Make(_src, "docs/sub/b.txt", "b");
             var docs = Path.Combine(_src, "docs");
             var job = Run(JobKind.Copy, docs + "\\sub", docs);
             Assert.Equal(JobState.DoneWithErrors, job.State);
@@ -193,24 +194,24 @@ namespace Obdara.Tests
         [Fact]
         public void MissingSourceIsAnError()
         {
-            var a = File(_src, "a.txt", "a");
+            var a = Make(_src, "a.txt", "a");
             var job = Run(JobKind.Copy, _dst, Path.Combine(_src, "gone.txt"), a);
             Assert.Equal(JobState.DoneWithErrors, job.State);
             Assert.Contains(Path.Combine(_src, "gone.txt"), job.Errors.Single());
-            Assert.True(System.IO.File.Exists(Path.Combine(_dst, "a.txt")));
+            Assert.True(File.Exists(Path.Combine(_dst, "a.txt")));
         }
 
         [Fact]
         public void TotalsAddUpWhenAFileFails()
         {
-            var a = File(_src, "a.txt", "aaaa");
-            var b = File(_src, "b.txt", "bb");
+            var a = Make(_src, "a.txt", "aaaa");
+            var b = Make(_src, "b.txt", "bb");
             chmod(b, 0); // unreadable, as a file the user may not read
             var job = Run(JobKind.Copy, _dst, a, b);
             Assert.Equal(JobState.DoneWithErrors, job.State);
             Assert.Equal((2, 6L), (job.TotalFiles, job.TotalBytes));
             Assert.Equal((2, 6L), (job.DoneFiles, job.DoneBytes));
-            Assert.False(System.IO.File.Exists(Path.Combine(_dst, "b.txt")));
+            Assert.False(File.Exists(Path.Combine(_dst, "b.txt")));
         }
     }
 }
