@@ -47,8 +47,10 @@ namespace Obdara.Tests
             using (var form = new Form { Width = 700, Height = 400 })
             {
                 var ssh = Open(form, _server.Address("ssh"));
-                Type(ssh.Terminal, "echo obdara$((6*7))\r");
-                Assert.Contains("obdara42", WaitFor(ssh.Terminal, "obdara42"));
+                form.Width = 500;   // la pseudo-console suit la grille du terminal
+                Type(ssh.Terminal, "echo obdara$((6*7)) $(tput cols)x$(tput lines)\r");
+                var expected = "obdara42 " + ssh.Terminal.Cols + "x" + ssh.Terminal.Rows;
+                Assert.Contains(expected, WaitFor(ssh.Terminal, expected));
                 Type(ssh.Terminal, "exit\r");
                 Assert.Contains(Ended, WaitFor(ssh.Terminal, Ended));
             }

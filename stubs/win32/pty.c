@@ -197,9 +197,10 @@ BOOL CreateProcessW(const uint16_t *app, uint16_t *cmd, void *pa, void *ta, BOOL
     void *env, const uint16_t *cwd, STARTUPINFOEXW *si, PROCESS_INFORMATION *pi)
 {
     Console *c = si->lpAttributeList ? *si->lpAttributeList : NULL;
-    char **argv = split(utf8(cmd));
+    char *line = utf8(cmd), **argv = split(line);
     const char *program = app ? utf8(app) : argv[0];
     int fds[2], e = 0;
+    free(line);
     if (!c || c->closing || !argv[0]) { errno = 87; return 0; }
     if (!getenv("TERM")) setenv("TERM", "xterm-256color", 0);   /* ce que la pseudo-console annonce */
     if (pipe2(fds, O_CLOEXEC) < 0) { errno = 8; return 0; }
@@ -219,6 +220,8 @@ BOOL CreateProcessW(const uint16_t *app, uint16_t *cmd, void *pa, void *ta, BOOL
         _exit(127);
     }
     close(fds[1]);
+    free(argv[0]);
+    free(argv);
     if (pid < 0 || read(fds[0], &e, sizeof e) == sizeof e)
     {
         close(fds[0]);
