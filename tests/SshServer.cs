@@ -41,6 +41,10 @@ namespace Obdara.Tests
             Environment.SetEnvironmentVariable("LD_PRELOAD", "libnss_wrapper.so");
             Environment.SetEnvironmentVariable("NSS_WRAPPER_PASSWD", Dir + "/passwd");
             Environment.SetEnvironmentVariable("NSS_WRAPPER_GROUP", "/etc/group");
+            // Sans nss_wrapper, OpenSSH lirait /root/.ssh et les tests attendraient une boîte d'erreur
+            using (var p = Process.Start(new ProcessStartInfo("ssh", "-G 127.0.0.1") { UseShellExecute = false, RedirectStandardOutput = true }))
+                if (!p.StandardOutput.ReadToEnd().Contains("userknownhostsfile /dev/null"))
+                    throw new InvalidOperationException("apt-get install libnss-wrapper: OpenSSH takes its home folder from the passwd file");
         }
 
         public string Address(string scheme, string folder = "") => scheme + "://127.0.0.1:" + Port + folder;
