@@ -23,6 +23,10 @@ namespace Obdara.Tests
             string dir = Path.Combine(Path.GetTempPath(), "obdara-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+            // Mono lit le chemin du registre une fois, à la première lecture (MainForm en fait une) :
+            // celui de stubs/vlc (VlcTests) doit donc être choisi avant tout test
+            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry"));
         }
 
         /// <summary>Un dossier temporaire vide pour un test.</summary>
