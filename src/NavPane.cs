@@ -81,7 +81,7 @@ namespace Obdara
                 int i = chain.FindIndex(p => (node = roots.FirstOrDefault(n => Same(n, p))) != null);
                 for (i--; node != null && i >= 0; i--)
                 {
-                    node.Expand();
+                    if (!node.IsExpanded) node.Expand();   // un nœud déjà ouvert garde ce que l'utilisateur y a déplié
                     var child = node.Nodes.Cast<TreeNode>().FirstOrDefault(n => Same(n, chain[i]));
                     if (child == null) break;   // caché, archive… : on reste sur le parent
                     node = child;
