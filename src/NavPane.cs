@@ -31,8 +31,8 @@ namespace Obdara
             _pc.Expand();
             _tree.Nodes.Add(_net);
 
-            // les sous-dossiers sont lus à chaque dépliage
-            _tree.BeforeExpand += (s, e) => { if (e.Node.Tag is string p && Directory.Exists(p)) Fill(e.Node); };
+            // les sous-dossiers sont lus à chaque dépliage (Ce PC garde ses lecteurs)
+            _tree.BeforeExpand += (s, e) => { if (e.Node != _pc) Fill(e.Node); };
             // un clic (hors du +/-) ou le clavier mène le panneau actif au nœud ; SetCurrent ne passe par aucun des deux
             _tree.NodeMouseClick += (s, e) =>
             {
