@@ -41,8 +41,13 @@ namespace Obdara
             };
             _tree.AfterSelect += (s, e) => { if (e.Action == TreeViewAction.ByKeyboard) NavigateRequested?.Invoke((string)e.Node.Tag); };
             Controls.Add(_tree);
-            // caché, le volet n'a pu faire défiler l'arbre jusqu'au dossier courant
-            VisibleChanged += delegate { if (Visible) _tree.SelectedNode?.EnsureVisible(); };
+            // caché, le volet n'a pu ni ajuster l'arbre à sa taille ni le faire défiler jusqu'au dossier courant
+            VisibleChanged += delegate
+            {
+                if (!Visible) return;
+                PerformLayout();
+                _tree.SelectedNode?.EnsureVisible();
+            };
         }
 
         // un dossier, avec un enfant d'attente pour montrer le + avant la lecture
