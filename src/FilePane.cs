@@ -203,7 +203,12 @@ namespace Obdara
             int focusAt = fresh ? 0 : _list.FocusedItem?.Index ?? 0;
             (List<Entry> Items, string Archive, string Inner) r;
             try { r = await Task.Run(() => Read(path)); }
-            catch (Exception ex) { if (gen == _load) _status.Text = ex.Message; return false; }
+            catch (Exception ex)
+            {
+                // l'erreur reste affichée : une lecture de média en cours ne la remplace pas
+                if (gen == _load) { _mediaFor = null; _status.Text = ex.Message; }
+                return false;
+            }
             if (gen != _load || IsDisposed) return false;
             EndRename(false);
             _path = path; _archive = r.Archive; _inner = r.Inner; _all = r.Items;
