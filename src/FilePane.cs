@@ -79,7 +79,7 @@ namespace Obdara
                 // clic du milieu sur un dossier : l'ouvrir dans l'autre panneau
                 var en = e.Button == MouseButtons.Middle ? EntryAt(e.Location) : null;
                 var other = OtherPane?.Invoke();
-                if (en != null && en.IsDir && other != null) { other.Navigate(en.FullPath, true); other.FocusList(); }
+                if (en != null && en.IsDir && other != null) other.Navigate(en.FullPath, true);
             };
             _list.EmptyDoubleClick += Up;
             _list.ColumnClick += (s, e) => SortTo(e.Column, e.Column != _sortCol || !_sortAsc);
@@ -313,7 +313,7 @@ namespace Obdara
 
         public void SetSort(int column, bool ascending)
         {
-            _sortCol = Math.Max(0, Math.Min(_list.Columns.Count - 1, column)); _sortAsc = ascending;
+            _sortCol = column; _sortAsc = ascending;
             if (_list.IsHandleCreated) _list.SetSortIcon(_sortCol, _sortAsc);
         }
 
@@ -527,6 +527,7 @@ namespace Obdara
                 if (k.KeyCode != Keys.Return && k.KeyCode != Keys.Escape) return;
                 k.SuppressKeyPress = true;
                 EndRename(k.KeyCode == Keys.Return);
+                _list.Focus();
             };
             _rename.LostFocus += (s, k) => EndRename(true);
             _list.Controls.Add(_rename);
@@ -543,9 +544,7 @@ namespace Obdara
             _rename = null;
             string name = box.Text.Trim();
             _list.Controls.Remove(box); box.Dispose();
-            if (!commit) return;
-            _list.Focus();
-            if (name.Length == 0 || name == e.Name) return;
+            if (!commit || name.Length == 0 || name == e.Name) return;
             string to = Path.Combine(Path.GetDirectoryName(e.FullPath), name);
             if (!Native.MoveFileEx(e.FullPath, to, 0)) { Warn(new Win32Exception(Marshal.GetLastWin32Error()).Message); return; }
             DirSizes.Invalidate(e.FullPath);
@@ -566,7 +565,7 @@ namespace Obdara
 
         public void DeleteSelected(bool permanent)
         {
-            var paths = IsFolder || IsHome ? SelectedPaths().ToList() : new List<string>();
+            var paths = IsFolder ? SelectedPaths().ToList() : new List<string>();
             if (paths.Count == 0) return;
             Native.ShellDelete(FindForm().Handle, paths, permanent);
             DirSizes.Invalidate(_path);
@@ -708,7 +707,7 @@ namespace Obdara
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing) { _sizing?.Cancel(); _load++; }
+            if (disposing) _sizing?.Cancel();
             base.Dispose(disposing);
         }
 
