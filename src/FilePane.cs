@@ -67,7 +67,7 @@ namespace Obdara
             _content.Controls.Add(_status);
             Controls.Add(_content);
 
-            string[] names = { Lang.T("Nom", "Name"), Lang.T("Date de modification", "Date modified"), "Type", Lang.T("Taille", "Size"), "Checksum " + ChecksumColumn.Algo };
+            string[] names = { Lang.T("Nom", "Name"), Lang.T("Date de modification", "Date modified"), "Type", Lang.T("Taille", "Size"), "Checksum" };
             for (int i = 0; i < names.Length; i++)
                 _list.Columns.Add(names[i], i == 4 ? 0 : Ui.S(Widths[i]), i == 3 ? HorizontalAlignment.Right : HorizontalAlignment.Left);
             _list.LargeImageList = _thumbs;
@@ -119,7 +119,7 @@ namespace Obdara
                 FocusList();
                 if (await LoadPage(p, true, null, false)) PathHistory.Add(p);
             };
-            _filter.TextChanged += (s, e) => Refill(SelectedPaths().ToList(), CursorEntry?.FullPath, 0);
+            _filter.TextChanged += (s, e) => Refill(SelectedPaths(), CursorEntry?.FullPath, 0);
             _filter.KeyDown += (s, e) =>
             {
                 if (e.KeyCode == Keys.Escape) _filter.Text = "";
@@ -198,7 +198,7 @@ namespace Obdara
             if (string.IsNullOrEmpty(path)) return false;
             int gen = ++_load;
             _sizing?.Cancel();
-            var keep = select != null ? new List<string> { select } : fresh ? new List<string>() : SelectedPaths().ToList();
+            var keep = select != null ? new[] { select } : fresh ? new string[0] : SelectedPaths().ToArray();
             string focus = select ?? (fresh ? null : CursorEntry?.FullPath);
             int focusAt = fresh ? 0 : _list.FocusedItem?.Index ?? 0;
             (List<Entry> Items, string Archive, string Inner) r;
@@ -268,8 +268,9 @@ namespace Obdara
         static bool IsServer(string p) => p.StartsWith(@"\\") && p.Length > 2 && p.TrimEnd('\\').IndexOf('\\', 2) < 0;
 
         // Filtre, tri (dossiers d'abord) et en-têtes de groupe, puis sélection et curseur.
-        void Refill(ICollection<string> select, string focus, int focusAt)
+        void Refill(IEnumerable<string> select, string focus, int focusAt)
         {
+            var chosen = new HashSet<string>(select);
             string f = _filter.Text.Trim();
             var items = _all.Where(e => f.Length == 0 || e.Name.IndexOf(f, StringComparison.CurrentCultureIgnoreCase) >= 0).ToList();
             items.Sort(Compare);
@@ -286,7 +287,7 @@ namespace Obdara
             for (int i = 0; i < items.Count; i++)
             {
                 if (items[i].IsHeader) continue;
-                if (select.Contains(items[i].FullPath)) _list.SelectedIndices.Add(i);
+                if (chosen.Contains(items[i].FullPath)) _list.SelectedIndices.Add(i);
                 if (items[i].FullPath == focus) cursor = i;
             }
             if (cursor < 0) cursor = Math.Min(focusAt, items.Count - 1);
@@ -320,7 +321,7 @@ namespace Obdara
         public void SortTo(int column, bool ascending)
         {
             SetSort(column, ascending);
-            Refill(SelectedPaths().ToList(), CursorEntry?.FullPath, 0);
+            Refill(SelectedPaths(), CursorEntry?.FullPath, 0);
         }
 
         // ---- liste virtuelle -------------------------------------------------
@@ -663,9 +664,7 @@ namespace Obdara
         public void ComputeChecksums(string algo)
         {
             ChecksumColumn.Algo = algo;
-            var col = _list.Columns[4];
-            col.Text = "Checksum " + algo;
-            if (col.Width == 0) col.Width = Ui.S(Widths[4]);
+            if (_list.Columns[4].Width == 0) _list.Columns[4].Width = Ui.S(Widths[4]);
             _list.Invalidate();
             var files = IsFolder ? SelectionOrFiles().Where(ChecksumColumn.CanRead).ToList() : new List<Entry>();
             if (files.Count == 0) return;
