@@ -23,6 +23,8 @@ namespace Obdara.Tests
             string dir = Path.Combine(Path.GetTempPath(), "obdara-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+            // Mono lit MONO_REGISTRY_PATH au premier accès au registre (MainForm y lit déjà) : le VLC de stubs/vlc
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry"));
         }
 
         /// <summary>Un dossier temporaire vide pour un test.</summary>
