@@ -67,7 +67,7 @@ namespace Obdara
             _content.Controls.Add(_status);
             Controls.Add(_content);
 
-            string[] names = { Lang.T("Nom", "Name"), Lang.T("Date de modification", "Date modified"), "Type", Lang.T("Taille", "Size"), "Checksum " + ChecksumColumn.Algo };
+            string[] names = { Lang.T("Nom", "Name"), Lang.T("Date de modification", "Date modified"), "Type", Lang.T("Taille", "Size"), "Checksum" };
             for (int i = 0; i < names.Length; i++)
                 _list.Columns.Add(names[i], i == 4 ? 0 : Ui.S(Widths[i]), i == 3 ? HorizontalAlignment.Right : HorizontalAlignment.Left);
             _list.LargeImageList = _thumbs;
@@ -79,7 +79,7 @@ namespace Obdara
                 // clic du milieu sur un dossier : l'ouvrir dans l'autre panneau
                 var en = e.Button == MouseButtons.Middle ? EntryAt(e.Location) : null;
                 var other = OtherPane?.Invoke();
-                if (en != null && en.IsDir && other != null) { other.Navigate(en.FullPath, true); other.FocusList(); }
+                if (en != null && en.IsDir && other != null) other.Navigate(en.FullPath, true);
             };
             _list.EmptyDoubleClick += Up;
             _list.ColumnClick += (s, e) => SortTo(e.Column, e.Column != _sortCol || !_sortAsc);
@@ -119,7 +119,7 @@ namespace Obdara
                 FocusList();
                 if (await LoadPage(p, true, null, false)) PathHistory.Add(p);
             };
-            _filter.TextChanged += (s, e) => Refill(SelectedPaths().ToList(), CursorEntry?.FullPath, 0);
+            _filter.TextChanged += (s, e) => Refill(SelectedPaths(), CursorEntry?.FullPath, 0);
             _filter.KeyDown += (s, e) =>
             {
                 if (e.KeyCode == Keys.Escape) _filter.Text = "";
@@ -198,12 +198,17 @@ namespace Obdara
             if (string.IsNullOrEmpty(path)) return false;
             int gen = ++_load;
             _sizing?.Cancel();
-            var keep = select != null ? new List<string> { select } : fresh ? new List<string>() : SelectedPaths().ToList();
+            var keep = select != null ? new[] { select } : fresh ? new string[0] : SelectedPaths().ToArray();
             string focus = select ?? (fresh ? null : CursorEntry?.FullPath);
             int focusAt = fresh ? 0 : _list.FocusedItem?.Index ?? 0;
             (List<Entry> Items, string Archive, string Inner) r;
             try { r = await Task.Run(() => Read(path)); }
-            catch (Exception ex) { if (gen == _load) _status.Text = ex.Message; return false; }
+            catch (Exception ex)
+            {
+                // l'erreur reste affichée : une lecture de média en cours ne la remplace pas
+                if (gen == _load) { _mediaFor = null; _status.Text = ex.Message; }
+                return false;
+            }
             if (gen != _load || IsDisposed) return false;
             EndRename(false);
             _path = path; _archive = r.Archive; _inner = r.Inner; _all = r.Items;
@@ -263,8 +268,9 @@ namespace Obdara
         static bool IsServer(string p) => p.StartsWith(@"\\") && p.Length > 2 && p.TrimEnd('\\').IndexOf('\\', 2) < 0;
 
         // Filtre, tri (dossiers d'abord) et en-têtes de groupe, puis sélection et curseur.
-        void Refill(ICollection<string> select, string focus, int focusAt)
+        void Refill(IEnumerable<string> select, string focus, int focusAt)
         {
+            var chosen = new HashSet<string>(select);
             string f = _filter.Text.Trim();
             var items = _all.Where(e => f.Length == 0 || e.Name.IndexOf(f, StringComparison.CurrentCultureIgnoreCase) >= 0).ToList();
             items.Sort(Compare);
@@ -281,7 +287,7 @@ namespace Obdara
             for (int i = 0; i < items.Count; i++)
             {
                 if (items[i].IsHeader) continue;
-                if (select.Contains(items[i].FullPath)) _list.SelectedIndices.Add(i);
+                if (chosen.Contains(items[i].FullPath)) _list.SelectedIndices.Add(i);
                 if (items[i].FullPath == focus) cursor = i;
             }
             if (cursor < 0) cursor = Math.Min(focusAt, items.Count - 1);
@@ -308,14 +314,14 @@ namespace Obdara
 
         public void SetSort(int column, bool ascending)
         {
-            _sortCol = Math.Max(0, Math.Min(_list.Columns.Count - 1, column)); _sortAsc = ascending;
+            _sortCol = column; _sortAsc = ascending;
             if (_list.IsHandleCreated) _list.SetSortIcon(_sortCol, _sortAsc);
         }
 
         public void SortTo(int column, bool ascending)
         {
             SetSort(column, ascending);
-            Refill(SelectedPaths().ToList(), CursorEntry?.FullPath, 0);
+            Refill(SelectedPaths(), CursorEntry?.FullPath, 0);
         }
 
         // ---- liste virtuelle -------------------------------------------------
@@ -522,6 +528,7 @@ namespace Obdara
                 if (k.KeyCode != Keys.Return && k.KeyCode != Keys.Escape) return;
                 k.SuppressKeyPress = true;
                 EndRename(k.KeyCode == Keys.Return);
+                _list.Focus();
             };
             _rename.LostFocus += (s, k) => EndRename(true);
             _list.Controls.Add(_rename);
@@ -538,9 +545,7 @@ namespace Obdara
             _rename = null;
             string name = box.Text.Trim();
             _list.Controls.Remove(box); box.Dispose();
-            if (!commit) return;
-            _list.Focus();
-            if (name.Length == 0 || name == e.Name) return;
+            if (!commit || name.Length == 0 || name == e.Name) return;
             string to = Path.Combine(Path.GetDirectoryName(e.FullPath), name);
             if (!Native.MoveFileEx(e.FullPath, to, 0)) { Warn(new Win32Exception(Marshal.GetLastWin32Error()).Message); return; }
             DirSizes.Invalidate(e.FullPath);
@@ -561,7 +566,7 @@ namespace Obdara
 
         public void DeleteSelected(bool permanent)
         {
-            var paths = IsFolder || IsHome ? SelectedPaths().ToList() : new List<string>();
+            var paths = IsFolder ? SelectedPaths().ToList() : new List<string>();
             if (paths.Count == 0) return;
             Native.ShellDelete(FindForm().Handle, paths, permanent);
             DirSizes.Invalidate(_path);
@@ -659,9 +664,7 @@ namespace Obdara
         public void ComputeChecksums(string algo)
         {
             ChecksumColumn.Algo = algo;
-            var col = _list.Columns[4];
-            col.Text = "Checksum " + algo;
-            if (col.Width == 0) col.Width = Ui.S(Widths[4]);
+            if (_list.Columns[4].Width == 0) _list.Columns[4].Width = Ui.S(Widths[4]);
             _list.Invalidate();
             var files = IsFolder ? SelectionOrFiles().Where(ChecksumColumn.CanRead).ToList() : new List<Entry>();
             if (files.Count == 0) return;
@@ -703,7 +706,7 @@ namespace Obdara
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing) { _sizing?.Cancel(); _load++; }
+            if (disposing) _sizing?.Cancel();
             base.Dispose(disposing);
         }
 
