@@ -8,7 +8,7 @@ namespace Obdara
     static class ConflictForm
     {
         /// <summary>Le choix de l'utilisateur ; la case « appliquer au reste » fixe
-        /// info.ApplyToAll. Fermer la fenêtre annule le travail.</summary>
+        /// info.ApplyToAll.</summary>
         public static ConflictChoice Ask(IWin32Window owner, TransferJob job, ConflictInfo info)
         {
             var choice = ConflictChoice.CancelJob;
@@ -32,25 +32,26 @@ namespace Obdara
                 };
                 var all = new CheckBox { Text = Lang.T("Appliquer au reste du travail", "Apply to the rest of the job"),
                     AutoSize = true, UseMnemonic = false };
-                var buttons = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, Ui.S(10), 0, 0) };
-                void Choice(string label, ConflictChoice c)
+                var buttons = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, Ui.S(10), 0, 0) };
+                Button Choice(string label, ConflictChoice c)
                 {
                     var b = new Button { Text = label, AutoSize = true, MinimumSize = new Size(Ui.S(90), Ui.S(28)),
                         UseVisualStyleBackColor = true };
                     b.Click += delegate { choice = c; f.DialogResult = DialogResult.OK; };
                     buttons.Controls.Add(b);
+                    return b;
                 }
                 Choice(Lang.T("Remplacer", "Replace"), ConflictChoice.Replace);
                 Choice(Lang.T("Remplacer si plus récent", "Replace if newer"), ConflictChoice.ReplaceIfNewer);
                 Choice(Lang.T("Ignorer", "Skip"), ConflictChoice.Skip);
                 Choice(Lang.T("Garder les deux", "Keep both"), ConflictChoice.KeepBoth);
-                Choice(Lang.T("Annuler le travail", "Cancel the job"), ConflictChoice.CancelJob);
-                var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true,
-                    Padding = new Padding(Ui.S(12)) };
+                // Échap ou la fermeture annulent le travail
+                f.CancelButton = Choice(Lang.T("Annuler le travail", "Cancel the job"), ConflictChoice.CancelJob);
+                var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false,
+                    AutoSize = true, Padding = new Padding(Ui.S(12)) };
                 layout.Controls.AddRange(new Control[] { text, all, buttons });
                 f.Controls.Add(layout);
-                f.AutoSize = true;
-                f.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+                f.ClientSize = layout.PreferredSize;
                 f.ShowDialog(owner);
                 info.ApplyToAll = all.Checked;
             }
