@@ -202,7 +202,9 @@ namespace Obdara
             string focus = select ?? (fresh ? null : CursorEntry?.FullPath);
             int focusAt = fresh ? 0 : _list.FocusedItem?.Index ?? 0;
             (List<Entry> Items, string Archive, string Inner) r;
-            try { r = await Task.Run(() => Read(path)); }
+            // la première page d'un onglet se lit tout de suite (au démarrage, MainForm ne compte
+            // pas la visite des onglets restaurés) ; les suivantes hors du fil de l'interface
+            try { r = _path == null ? Read(path) : await Task.Run(() => Read(path)); }
             catch (Exception ex)
             {
                 // l'erreur reste affichée : une lecture de média en cours ne la remplace pas

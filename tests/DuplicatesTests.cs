@@ -13,17 +13,10 @@ namespace Obdara.Tests
     {
         [DllImport("libc")] private static extern int link(string target, string name);
 
-        private static T Find<T>(Control parent, Func<T, bool> match) where T : Control =>
-            parent.Controls.Cast<Control>().Select(c => c as T != null && match((T)c) ? (T)c : Find(c, match)).FirstOrDefault(c => c != null);
-
         private static void Click(Form form, string fr, string en) =>
-            Find<Button>(form, b => b.Text == Lang.T(fr, en)).PerformClick();
+            Gui.Descendants(form).OfType<Button>().First(b => b.Text == Lang.T(fr, en)).PerformClick();
 
-        private static void Pump(Func<bool> until)
-        {
-            for (var i = 0; i < 500 && !until(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
-            Assert.True(until());
-        }
+        private static void Pump(Func<bool> until) => Assert.True(Gui.Pump(until));
 
         [Fact]
         public void CopiesAreGroupedOnceAndTheCheckedOneGoesToTheTrash()
@@ -40,7 +33,7 @@ namespace Obdara.Tests
                 try
                 {
                     form.Show();
-                    var list = Find<ListView>(form, l => true);
+                    var list = Gui.Descendants(form).OfType<ListView>().First();
                     Click(form, "Analyser", "Scan");
                     Pump(() => list.Items.Count > 0);
                     var rows = list.Items.Cast<ListViewItem>().Select(r => Path.GetFileName(r.Text)).ToList();
@@ -53,7 +46,7 @@ namespace Obdara.Tests
                     Assert.False(File.Exists(copy));
                     Assert.Equal("same text", File.ReadAllText(Path.Combine(trash, "Trash", "files", rows[1])));
                     Assert.True(File.Exists(Path.Combine(dir, rows[0])));
-                    Assert.Equal(0, list.Items.Count);   // a group of one lists no duplicates
+                    Assert.Empty(list.Items);   // a group of one lists no duplicates
                 }
                 finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", old); }
         }

@@ -17,11 +17,7 @@ namespace Obdara.Tests
         private MainForm _form;
         private FilePane _left, _right;
 
-        private static void Pump(Func<bool> until)
-        {
-            for (var i = 0; i < 1000 && !until(); i++) { Application.DoEvents(); Thread.Sleep(10); }
-            Assert.True(until());
-        }
+        private static void Pump(Func<bool> until) => Assert.True(Gui.Pump(until));
 
         private void Start(string left = null)
         {

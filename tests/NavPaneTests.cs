@@ -9,55 +9,6 @@ using Xunit;
 
 namespace Obdara.Tests
 {
-    /// <summary>Fenêtre principale pilotée comme par l'utilisateur : touches, clics, attente bornée.</summary>
-    static class Gui
-    {
-        internal static bool Pump(Func<bool> done)
-        {
-            var end = DateTime.Now.AddSeconds(15);
-            while (!done() && DateTime.Now < end) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
-            return done();
-        }
-
-        internal static T Field<T>(object o, string name)
-        {
-            for (var t = o.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                if (f != null) return (T)f.GetValue(o);
-            }
-            throw new MissingFieldException(name);
-        }
-
-        internal static MainForm Main(params string[] paths)
-        {
-            Settings.Set("UpdateCheck", false);
-            var form = new MainForm(paths);
-            form.Show();
-            Assert.True(Pump(() => Active(form)?.CurrentPath == paths[0]));
-            return form;
-        }
-
-        internal static FilePane Active(MainForm form) => Field<FilePane>(form, "_active");
-
-        /// <summary>Un raccourci, comme Windows le passe à la fenêtre.</summary>
-        internal static void Key(MainForm form, Keys keys)
-        {
-            var msg = Message.Create(form.Handle, 0x100, IntPtr.Zero, IntPtr.Zero);
-            typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(form, new object[] { msg, keys });
-        }
-
-        /// <summary>Un clic gauche en un point du contrôle (WM_LBUTTONDOWN puis WM_LBUTTONUP).</summary>
-        internal static void Click(Control c, Point p)
-        {
-            var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
-            var at = (IntPtr)((p.Y << 16) | p.X);
-            foreach (int m in new[] { 0x201, 0x202 })
-                wndProc.Invoke(c, new object[] { Message.Create(c.Handle, m, (IntPtr)(m == 0x201 ? 1 : 0), at) });
-        }
-    }
-
     public class NavPaneTests
     {
         [Fact]

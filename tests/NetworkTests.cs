@@ -39,16 +39,13 @@ namespace Obdara.Tests
             {
                 form.Show();
                 form.Connect();
-                var list = Descendants(form).OfType<ListView>().First();
+                var list = Gui.Descendants(form).OfType<ListView>().First();
                 for (int i = 0; i < 400 && list.Items.Count < 2; i++) { Application.DoEvents(); Thread.Sleep(25); }
                 var items = list.Items.Cast<ListViewItem>().OrderBy(it => it.Text).ToList();
                 Assert.Equal(new[] { "a b.txt", "sub/" }, items.Select(it => it.Text));
                 Assert.Equal(5, ((SftpItem)items[0].Tag).Size);
             }
         }
-
-        static System.Collections.Generic.IEnumerable<Control> Descendants(Control c) =>
-            c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
 
         [Fact]
         public void SftpClientChangesFollowTheServer()
