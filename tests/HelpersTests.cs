@@ -44,5 +44,14 @@ namespace Obdara.Tests
             }
             finally { Lang.En = false; }
         }
+
+        [Fact]
+        public void UpdateCheckReadsTheWindowsVersionAndOffersOnlyANewerOne()
+        {
+            Assert.Equal("1.4.2", UpdateCheck.Parse("linux=9.9.9\r\nwindows=1.4.2\n", "windows"));
+            Assert.Null(UpdateCheck.Parse("windows=1.4.2.7", "windows"));
+            Assert.True(UpdateCheck.IsNewer("1.10.0", "1.9.3"));
+            Assert.False(UpdateCheck.IsNewer(null, UpdateCheck.Current));
+        }
     }
 }
