@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Obdara.Tests
@@ -52,6 +54,25 @@ namespace Obdara.Tests
             Assert.Null(UpdateCheck.Parse("windows=1.4.2.7", "windows"));
             Assert.True(UpdateCheck.IsNewer("1.10.0", "1.9.3"));
             Assert.False(UpdateCheck.IsNewer(null, UpdateCheck.Current));
+        }
+
+        [Fact]
+        public void ConflictDialogGivesTheChosenAnswerAndApplyToAll()
+        {
+            var info = new ConflictInfo { Source = "/a/x.txt", Destination = "/b/x.txt", SourceSize = 3, DestSize = 5,
+                SourceDate = DateTime.Now, DestDate = DateTime.Now.AddDays(-1) };
+            var click = new Timer { Interval = 100 };
+            click.Tick += delegate
+            {
+                var dialog = Application.OpenForms.Cast<Form>().LastOrDefault();
+                if (dialog == null || !dialog.Visible) return;
+                click.Stop();
+                Gui.Descendants(dialog).OfType<CheckBox>().Single().Checked = true;
+                Gui.Descendants(dialog).OfType<Button>().Single(b => b.Text == Lang.T("Garder les deux", "Keep both")).PerformClick();
+            };
+            click.Start();
+            Assert.Equal(ConflictChoice.KeepBoth, ConflictForm.Ask(null, new TransferJob { Kind = JobKind.Copy }, info));
+            Assert.True(info.ApplyToAll);
         }
     }
 }

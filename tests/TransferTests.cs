@@ -112,11 +112,15 @@ namespace Obdara.Tests
         {
             var files = new[] { "a.txt", "b.txt" }.Select(n => Make(_src, n, "new")).ToArray();
             foreach (var n in new[] { "a.txt", "b.txt" }) Make(_dst, n, "old");
+            // « si plus récent », gardé pour le reste du travail, se juge fichier par fichier
+            File.SetLastWriteTime(Path.Combine(_dst, "a.txt"), DateTime.Now.AddHours(-1));
+            File.SetLastWriteTime(Path.Combine(_dst, "b.txt"), DateTime.Now.AddHours(1));
             var asked = 0;
-            _queue.ResolveConflict = (job, info) => { asked++; info.ApplyToAll = true; return ConflictChoice.Replace; };
+            _queue.ResolveConflict = (job, info) => { asked++; info.ApplyToAll = true; return ConflictChoice.ReplaceIfNewer; };
             Run(JobKind.Copy, _dst, files);
             Assert.Equal(1, asked);
-            Assert.Equal("new", File.ReadAllText(Path.Combine(_dst, "b.txt")));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(_dst, "a.txt")));
+            Assert.Equal("old", File.ReadAllText(Path.Combine(_dst, "b.txt")));
 
             _queue.ResolveConflict = (job, info) => ConflictChoice.CancelJob;
             var canceled = Run(JobKind.Move, _dst, files);
