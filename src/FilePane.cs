@@ -249,7 +249,7 @@ namespace Obdara
             else if (path == AddressBar.Network || IsServer(path))
             {
                 var found = new List<string>();
-                NetWalk(path == AddressBar.Network ? null : new NETRESOURCE { dwScope = 2, dwUsage = 2, lpRemoteName = path.TrimEnd('\\') }, found);
+                NetWalk(path == AddressBar.Network ? null : new Native.NETRESOURCE { dwScope = 2, dwUsage = 2, lpRemoteName = path.TrimEnd('\\') }, found);
                 foreach (string n in found)
                     list.Add(new Entry { Name = n.Substring(n.LastIndexOf('\\') + 1), FullPath = n, IsDir = true, Type = IsServer(n) ? Lang.T("Ordinateur", "Computer") : null });
             }
@@ -713,14 +713,8 @@ namespace Obdara
         }
 
         // ---- réseau (mpr) -----------------------------------------------------------
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        sealed class NETRESOURCE
-        {
-            public int dwScope, dwType, dwDisplayType, dwUsage;
-            public string lpLocalName, lpRemoteName, lpComment, lpProvider;
-        }
         [DllImport("mpr.dll", CharSet = CharSet.Unicode)]
-        static extern int WNetOpenEnumW(int scope, int type, int usage, NETRESOURCE resource, out IntPtr handle);
+        static extern int WNetOpenEnumW(int scope, int type, int usage, Native.NETRESOURCE resource, out IntPtr handle);
         [DllImport("mpr.dll", CharSet = CharSet.Unicode)]
         static extern int WNetEnumResourceW(IntPtr handle, ref int count, IntPtr buffer, ref int size);
         [DllImport("mpr.dll")]
@@ -728,7 +722,7 @@ namespace Obdara
 
         // Machines du réseau (depuis la racine) ou partages d'une machine : on descend dans les
         // conteneurs (fournisseur, domaine) jusqu'aux serveurs et aux partages.
-        static void NetWalk(NETRESOURCE from, List<string> found)
+        static void NetWalk(Native.NETRESOURCE from, List<string> found)
         {
             if (WNetOpenEnumW(2, 1, 0, from, out IntPtr h) != 0) return;   // RESOURCE_GLOBALNET, RESOURCETYPE_DISK
             const int Bytes = 16384;
@@ -738,7 +732,7 @@ namespace Obdara
                 for (int count = -1, size = Bytes; WNetEnumResourceW(h, ref count, buf, ref size) == 0; count = -1, size = Bytes)
                     for (int i = 0; i < count; i++)
                     {
-                        var r = Marshal.PtrToStructure<NETRESOURCE>(buf + i * Marshal.SizeOf<NETRESOURCE>());
+                        var r = Marshal.PtrToStructure<Native.NETRESOURCE>(buf + i * Marshal.SizeOf<Native.NETRESOURCE>());
                         if (r.dwDisplayType == 2 || r.dwDisplayType == 3) found.Add(r.lpRemoteName);   // SERVER, SHARE
                         else if ((r.dwUsage & 2) != 0) NetWalk(r, found);                            // RESOURCEUSAGE_CONTAINER
                     }

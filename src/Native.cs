@@ -53,6 +53,14 @@ namespace Obdara
         [StructLayout(LayoutKind.Sequential)]
         public struct RECT { public int Left, Top, Right, Bottom; }
 
+        /// <summary>Ressource réseau des appels WNet (mpr) : une classe, pour passer null.</summary>
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public sealed class NETRESOURCE
+        {
+            public int dwScope, dwType, dwDisplayType, dwUsage;
+            public string lpLocalName, lpRemoteName, lpComment, lpProvider;
+        }
+
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct WIN32_FIND_DATA
         {

@@ -20,14 +20,8 @@ namespace Obdara
         private const char Sep = '\x1F', Kv = '\x1E';      // comme les favoris
         private static readonly string[] Schemes = { "sftp", "ssh", "rdp" };
 
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct NETRESOURCE
-        {
-            public int dwScope, dwType, dwDisplayType, dwUsage;
-            public string lpLocalName, lpRemoteName, lpComment, lpProvider;
-        }
         [DllImport("mpr.dll", CharSet = CharSet.Unicode)]
-        private static extern int WNetAddConnection2W(ref NETRESOURCE resource, string password, string user, int flags);
+        private static extern int WNetAddConnection2W(Native.NETRESOURCE resource, string password, string user, int flags);
 
         private static List<(string Name, string Address)> Load() =>
             (Settings.Get("Places") ?? "").Split(Sep).Select(r => r.Split(Kv)).Where(p => p.Length == 2)
@@ -91,13 +85,13 @@ namespace Obdara
                 password = user == null ? null : Prompt.Ask(owner, Lang.T("Mot de passe :", "Password:"), "", true);
                 if (password == null) return false;
             }
-            var resource = new NETRESOURCE
+            var resource = new Native.NETRESOURCE
             {
                 dwType = 1,   // RESOURCETYPE_DISK
                 lpLocalName = letter,
                 lpRemoteName = address.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? WebDav.ToUnc(address) : address
             };
-            int error = await Task.Run(() => WNetAddConnection2W(ref resource, password, user, flags));
+            int error = await Task.Run(() => WNetAddConnection2W(resource, password, user, flags));
             if (error == 0) return true;
             MessageBox.Show(owner, Lang.T("Lecteur non connecté : ", "Drive not mapped: ") + new Win32Exception(error).Message,
                 "Obdara", MessageBoxButtons.OK, MessageBoxIcon.Warning);
