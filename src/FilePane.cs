@@ -52,6 +52,7 @@ namespace Obdara
         TextBox _rename; Entry _renaming;
         Panel _sessionHost; Action _sessionFocus;
         string _media = "", _mediaFor;
+        string _error; Entry _errorAt;       // échec d'un chargement, affiché tant que le curseur reste là
         bool _statusPending;
 
         public FilePane()
@@ -208,17 +209,20 @@ namespace Obdara
             catch (Exception ex)
             {
                 // l'erreur reste affichée : une lecture de média en cours ne la remplace pas
-                if (gen == _load) { _mediaFor = null; _status.Text = ex.Message; }
+                if (gen == _load) { _mediaFor = null; _error = _status.Text = ex.Message; _errorAt = CursorEntry; }
                 return false;
             }
             if (gen != _load || IsDisposed) return false;
             EndRename(false);
+            bool moved = path != _path;
+            _error = null;
             _path = path; _archive = r.Archive; _inner = r.Inner; _all = r.Items;
             _address.Path = path;
             _thumbs.Images.Clear(); _thumbIndex.Clear();
             if (fresh && _filter.Text.Length > 0) _filter.Text = "";
             Refill(keep, focus, focusAt);
-            PathChanged?.Invoke(this);
+            // une relecture de la même page n'est pas une visite
+            if (moved) PathChanged?.Invoke(this);
             if (AutoSizes && IsFolder) Sizes(_all.Where(e => e.IsDir).Select(e => e.FullPath).ToList(), force);
             var after = _afterLoad; _afterLoad = null;
             after?.Invoke();
@@ -255,7 +259,10 @@ namespace Obdara
             }
             else if (Archives.Split(path, out string file, out string inner))
             {
-                foreach (var i in Archives.Children(Archives.List(file), inner))
+                var all = Archives.List(file);
+                // un dossier absent de l'archive échoue comme un dossier absent du disque
+                if (inner.Length > 0 && !all.Any(i => i.IsDir && i.Key == inner)) throw new Win32Exception(3);   // ERROR_PATH_NOT_FOUND
+                foreach (var i in Archives.Children(all, inner))
                     list.Add(new Entry { Name = i.Name, FullPath = Path.Combine(path, i.Name), IsDir = i.IsDir, Group = i.IsDir ? 0 : 1, Size = i.Size, Modified = i.Modified });
                 return (list, file, inner);
             }
@@ -396,6 +403,8 @@ namespace Obdara
         void CursorMoved()
         {
             var e = CursorEntry;
+            if (_error != null && e == _errorAt) { _status.Text = _error; return; }
+            _error = null;
             string media = e != null && !e.IsDir && !IsArchive && !IsThisPC && Vlc.IsMedia(e.Name) ? e.FullPath : null;
             if (media != _mediaFor) { _mediaFor = media; _media = ""; if (media != null) ReadMedia(media); }
             var sel = SelectedEntries();
@@ -475,7 +484,8 @@ namespace Obdara
         public void FocusList()
         {
             if (_sessionHost != null) { _sessionFocus?.Invoke(); return; }
-            _list.Focus();
+            // contrôle actif de la fenêtre, qui le garde aussi quand elle n'est pas encore affichée
+            if (FindForm() is Form f) f.ActiveControl = _list; else _list.Focus();
             if (_list.FocusedItem == null && _shown.Count > 0) _list.FocusedItem = _list.Items[0];
         }
 

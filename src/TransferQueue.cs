@@ -130,6 +130,9 @@ namespace Obdara
         {
             while (true)
             {
+                // A paused queue holds here, before the pick: the list order at the resume decides,
+                // and a job canceled while paused is no longer waiting.
+                _runGate.WaitOne();
                 TransferJob job;
                 lock (_jobs) job = _jobs.FirstOrDefault(j => j.State == JobState.Waiting && j.Kind != JobKind.Checksum);
                 if (job == null)
@@ -139,9 +142,6 @@ namespace Obdara
                     _signal.WaitOne();
                     continue;
                 }
-                // A paused queue holds here before starting the job.
-                _runGate.WaitOne();
-                if (job.State != JobState.Waiting) continue; // canceled while paused
 
                 // Any unexpected exception fails only this job; the thread goes on to the next
                 // one.

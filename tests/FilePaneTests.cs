@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -48,6 +49,11 @@ namespace Obdara.Tests
             p.List.SelectedIndices.Add(Array.IndexOf(Rows(p), name));
         }
 
+        private static Label Status(FilePane p) => p.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<Label>().Single();
+
+        /// <summary>Un chemin tapé dans la barre d'adresse (Ctrl+L), validé par Entrée.</summary>
+        private static void Type(FilePane p, string path) => Gui.Field<Action<string>>(Gui.Field<AddressBar>(p, "_address"), "PathTyped")(path);
+
         /// <summary>The pages reload themselves when a job ends: waits for the files and the row.</summary>
         private static void Arrives(FilePane p, string file) =>
             Pump(() => File.Exists(Path.Combine(p.CurrentPath, file)) && Rows(p).Contains(file));
@@ -69,6 +75,7 @@ namespace Obdara.Tests
             Put(_a, "file2.txt", "2");
             File.SetAttributes(Put(_a, ".h", "h"), FileAttributes.Hidden);
             Start();
+            Assert.True(_left.InContent);   // le clavier va à la liste dès le démarrage
             // dossiers d'abord, noms dans l'ordre de StrCmpLogicalW ; tailles des dossiers calculées
             Assert.Equal(new[] { "sub", "Zdir", ".h", "a.txt", "file2.txt", "file10.txt" }, Rows(_left));
             Pump(() => Rows(_left, 3)[0] == Fmt.Size(5));
@@ -114,6 +121,12 @@ namespace Obdara.Tests
             Start(Path.Combine(archive, "docs"));
             Assert.True(_left.IsArchive);
             Assert.Equal(new[] { "inner", "a.txt" }, Rows(_left));
+
+            // un dossier absent de l'archive échoue comme un dossier absent : message, page gardée, pas d'historique
+            Type(_left, Path.Combine(archive, "nope"));
+            Pump(() => !Status(_left).Text.Contains(Lang.T("élément", "item")));
+            Assert.Equal(Path.Combine(archive, "docs"), _left.CurrentPath);
+            Assert.DoesNotContain(Path.Combine(archive, "nope"), PathHistory.Items);
 
             // F5 : extrait dans un dossier temporaire, puis la file copie vers l'autre panneau
             Select(_left, "a.txt");
@@ -190,10 +203,15 @@ namespace Obdara.Tests
             var movie = Path.Combine(_a, "clip.mp4");
             Process.Start(new ProcessStartInfo("ffmpeg", "-v quiet -f lavfi -i testsrc=duration=2:size=64x48:rate=10 -c:v mpeg4 \"" + movie + "\"") { UseShellExecute = false }).WaitForExit();
             Start();
-            var status = _left.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<Label>().Single();
-            _left.Navigate(Path.Combine(_a, "gone"), true);
+            var status = Status(_left);
+            Type(_left, Path.Combine(_a, "gone"));
             Pump(() => !status.Text.Contains(Lang.T("élément", "item")));
             Assert.Equal(_a, _left.CurrentPath);
+            // la touche Entrée relâchée rafraîchit la ligne d'état : le message reste
+            string error = status.Text;
+            typeof(FilePane).GetMethod("StatusSoon", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(_left, null);
+            Pump(() => !Gui.Field<bool>(_left, "_statusPending"));
+            Assert.Equal(error, status.Text);
 
             _left.List.FocusedItem = _left.List.Items[Array.IndexOf(Rows(_left), "clip.mp4")];
             _left.Reload(false);

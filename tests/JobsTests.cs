@@ -30,6 +30,10 @@ namespace Obdara.Tests
                 var tab = Gui.Active(form);
                 tab.Navigate(c, true);
                 Assert.True(Gui.Pump(() => tab.CurrentPath == c));
+                // une relecture (Ctrl+R) n'est pas une visite
+                Put(c, "new.txt", "");
+                tab.Reload(true);
+                Assert.True(Gui.Pump(() => tab.List.VirtualListSize > 0));
                 tab.SortTo(3, false);
                 // un dossier visité après le démarrage compte pour les favoris automatiques
                 Assert.Contains(Favorites.Top(10), kv => kv.Key == c && kv.Value == 1);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -126,6 +127,29 @@ namespace Obdara.Tests
             var canceled = Run(JobKind.Move, _dst, files);
             Assert.Equal(JobState.Canceled, canceled.State);
             Assert.True(files.All(File.Exists));
+        }
+
+        [Fact]
+        public void WhilePausedTheListOrderDecidesAndACanceledJobNeverRuns()
+        {
+            var started = new List<TransferJob>();
+            _queue.JobChanged += j => { if (j.State == JobState.Scanning) lock (started) started.Add(j); };
+            TransferJob s1, s2, s3;
+            _queue.SetPaused(true);
+            try
+            {
+                s1 = _queue.Enqueue(JobKind.Copy, new[] { Make(_src, "s1.txt", "1") }, _dst);
+                s2 = _queue.Enqueue(JobKind.Copy, new[] { Make(_src, "s2.txt", "2") }, _dst);
+                s3 = _queue.Enqueue(JobKind.Copy, new[] { Make(_src, "s3.txt", "3") }, _dst);
+                Thread.Sleep(200); // the worker has seen the jobs and holds at the pause
+                _queue.MoveJob(s2, -1);
+                _queue.Cancel(s3);
+            }
+            finally { _queue.SetPaused(false); }
+            for (var i = 0; i < 1000 && !(s1.IsFinished && s2.IsFinished); i++) Thread.Sleep(20);
+            lock (started) Assert.Equal(new[] { s2, s1 }, started);
+            Assert.Equal(JobState.Canceled, s3.State);
+            Assert.False(File.Exists(Path.Combine(_dst, "s3.txt")));
         }
 
         [Fact]
