@@ -1,8 +1,9 @@
 /* Stand-in for shell32.dll and shlwapi.dll on Linux: SHFileOperationW (delete to the freedesktop
  * trash unless FOF_ALLOWUNDO is absent, copy, move), SHGetKnownFolderPath (Downloads = ~/Downloads),
  * SHGetFileInfoW's type and display names (no system image list: icon requests fail),
- * StrCmpLogicalW; the shell's item objects (SHParseDisplayName, SHBindTo*, SHCreateItemFromParsingName)
- * answer E_NOTIMPL. */
+ * StrCmpLogicalW; SHCreateItemFromParsingName gives an IShellItemImageFactory whose GetImage has
+ * libgdiplus decode a picture into a bitmap handle of the stand-in (win32.h); the other item
+ * objects (SHParseDisplayName, SHBindTo*) answer E_NOTIMPL. */
 #define _GNU_SOURCE
 #include "win32.h"
 #include <ctype.h>
@@ -180,4 +181,106 @@ HRESULT SHParseDisplayName(const WCHAR *name, void *bind, void **pidl, DWORD in,
 HRESULT SHBindToParent(void *pidl, const GUID *iid, void **ppv, void **last) { *ppv = NULL; if (last) *last = NULL; return E_NOTIMPL; }
 HRESULT SHBindToObject(void *folder, void *pidl, void *bind, const GUID *iid, void **ppv) { *ppv = NULL; return E_NOTIMPL; }
 void ILFree(void *pidl) { }
-HRESULT SHCreateItemFromParsingName(const WCHAR *path, void *bind, const GUID *iid, void **ppv) { *ppv = NULL; return E_NOTIMPL; }
+
+/* libgdiplus's flat API (Debian's libgdiplus.so.0, which Mono's System.Drawing also uses) */
+typedef struct { uint32_t version; void *debug; BOOL noThread, noCodecs; } GdiplusStartupInput;
+int GdiplusStartup(uintptr_t *token, const GdiplusStartupInput *input, void *output);
+int GdipLoadImageFromFile(const WCHAR *name, void **image);
+int GdipGetImageWidth(void *image, uint32_t *width);
+int GdipGetImageHeight(void *image, uint32_t *height);
+int GdipCreateBitmapFromScan0(int width, int height, int stride, int format, uint8_t *scan0, void **bitmap);
+int GdipGetImageGraphicsContext(void *image, void **graphics);
+int GdipDrawImageRectI(void *graphics, void *image, int x, int y, int width, int height);
+int GdipDeleteGraphics(void *graphics);
+int GdipDisposeImage(void *image);
+
+/* IShellItemImageFactory of an existing name: QueryInterface, AddRef, Release, GetImage. */
+typedef struct Item Item;
+typedef struct
+{
+    HRESULT (*QueryInterface)(Item *self, const GUID *iid, void **ppv);
+    uint32_t (*AddRef)(Item *self);
+    uint32_t (*Release)(Item *self);
+    HRESULT (*GetImage)(Item *self, uint64_t size, int flags, HANDLE *bitmap);
+} ItemVtbl;
+struct Item { const ItemVtbl *vtbl; int refs; char *path; };
+
+static const GUID IID_IUnknown = { 0, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
+static const GUID IID_IShellItemImageFactory = { 0xBCC18B79, 0xBA16, 0x442F, { 0x80, 0xC4, 0x8A, 0x59, 0xC3, 0x0C, 0x46, 0x3B } };
+
+static uint32_t ItemAddRef(Item *self) { return __sync_add_and_fetch(&self->refs, 1); }
+
+static uint32_t ItemRelease(Item *self)
+{
+    int n = __sync_sub_and_fetch(&self->refs, 1);
+    if (!n) { free(self->path); free(self); }
+    return n;
+}
+
+static HRESULT ItemQueryInterface(Item *self, const GUID *iid, void **ppv)
+{
+    *ppv = NULL;
+    if (memcmp(iid, &IID_IUnknown, sizeof *iid) && memcmp(iid, &IID_IShellItemImageFactory, sizeof *iid))
+        return (HRESULT)0x80004002;   /* E_NOINTERFACE */
+    ItemAddRef(self);
+    *ppv = self;
+    return S_OK;
+}
+
+/* size: width in the low 32 bits, height in the high ones. Flag 4 (SIIGBF_ICONONLY), a folder or
+ * a file that libgdiplus cannot decode fail, so the caller keeps the icon. The picture is shrunk
+ * to fit the size with its proportions kept (SIIGBF_RESIZETOFIT), never enlarged. */
+static HRESULT ItemGetImage(Item *self, uint64_t size, int flags, HANDLE *bitmap)
+{
+    static uintptr_t token;
+    struct stat st;
+    *bitmap = NULL;
+    if (flags & 4 || stat(self->path, &st) != 0 || S_ISDIR(st.st_mode)) return E_FAIL;
+    if (!token)
+    {
+        GdiplusStartupInput input = { 1, NULL, 0, 0 };
+        if (GdiplusStartup(&token, &input, NULL) != 0) return E_FAIL;
+    }
+    size_t n = strlen(self->path) + 2;
+    WCHAR *name = malloc(n * sizeof(WCHAR));
+    w32_wide(self->path, name, n);
+    void *image = NULL, *scaled = NULL, *graphics = NULL;
+    int status = GdipLoadImageFromFile(name, &image);
+    free(name);
+    if (status != 0) return E_FAIL;
+    uint32_t w = 0, h = 0;
+    GdipGetImageWidth(image, &w);
+    GdipGetImageHeight(image, &h);
+    double kw = (double)(uint32_t)size / w, kh = (double)(uint32_t)(size >> 32) / h;
+    double k = kw < kh ? kw : kh;
+    if (k > 1) k = 1;
+    int sw = w * k + 0.5, sh = h * k + 0.5;
+    if (sw < 1) sw = 1;
+    if (sh < 1) sh = 1;
+    W32BITMAP *b = calloc(1, sizeof *b + (size_t)sw * sh * 4);
+    b->tag = W32_BITMAP_TAG; b->width = sw; b->height = sh;
+    /* libgdiplus draws straight into the handle's rows: PixelFormat32bppPARGB (0xE200B), premultiplied BGRA */
+    status = GdipCreateBitmapFromScan0(sw, sh, sw * 4, 0xE200B, b->bits, &scaled);
+    if (!status) status = GdipGetImageGraphicsContext(scaled, &graphics);
+    if (!status) status = GdipDrawImageRectI(graphics, image, 0, 0, sw, sh);
+    if (graphics) GdipDeleteGraphics(graphics);
+    if (scaled) GdipDisposeImage(scaled);
+    GdipDisposeImage(image);
+    if (status != 0) { free(b); return E_FAIL; }
+    *bitmap = b;
+    return S_OK;
+}
+
+static const ItemVtbl item_vtbl = { ItemQueryInterface, ItemAddRef, ItemRelease, ItemGetImage };
+
+HRESULT SHCreateItemFromParsingName(const WCHAR *path, void *bind, const GUID *iid, void **ppv)
+{
+    *ppv = NULL;
+    char *p = w32_path(path);
+    if (access(p, F_OK) != 0) { free(p); return (HRESULT)0x80070002; }   /* FILE_NOT_FOUND */
+    Item *item = malloc(sizeof *item);
+    item->vtbl = &item_vtbl; item->refs = 1; item->path = p;
+    HRESULT hr = ItemQueryInterface(item, iid, ppv);
+    ItemRelease(item);
+    return hr;
+}

@@ -1,9 +1,11 @@
 /* Stand-in for user32.dll, gdi32.dll, comctl32.dll, uxtheme.dll, dwmapi.dll and query.dll on Linux:
  * plain answers that let the program go on (Mono's Forms windows are no Win32 windows): messages
  * answer 0, menus track nothing, hooks are accepted and never called, themes and DWM accept
- * quietly, icons, image lists, DCs and Windows Search filters are absent. */
+ * quietly, icons, image lists, DCs and Windows Search filters are absent. GetObjectA, GetDIBits
+ * and DeleteObject read and free the stand-in's own bitmaps (the thumbnails of shell.c). */
 #include "win32.h"
 #include <errno.h>
+#include <stdlib.h>
 #include <string.h>
 
 intptr_t SendMessageW(HANDLE hwnd, uint32_t msg, uintptr_t wparam, intptr_t lparam) { return 0; }
@@ -22,9 +24,42 @@ void SwitchToThisWindow(HANDLE hwnd, BOOL altTab) { }
 HANDLE GetDC(HANDLE hwnd) { return NULL; }
 int ReleaseDC(HANDLE hwnd, HANDLE dc) { return 1; }
 BOOL DestroyIcon(HANDLE icon) { return 1; }
-BOOL DeleteObject(HANDLE object) { return 1; }
-int GetObjectA(HANDLE object, int size, void *out) { return 0; }
-int GetDIBits(HANDLE dc, HANDLE bitmap, uint32_t start, uint32_t lines, void *bits, void *info, uint32_t usage) { return 0; }
+
+static W32BITMAP *own(HANDLE object) { W32BITMAP *b = object; return b && b->tag == W32_BITMAP_TAG ? b : NULL; }
+
+BOOL DeleteObject(HANDLE object)
+{
+    W32BITMAP *b = own(object);
+    if (b) { b->tag = 0; free(b); }
+    return 1;
+}
+
+typedef struct { int type, width, height, widthBytes; uint16_t planes, bitsPixel; void *bits; } BITMAP;
+
+int GetObjectA(HANDLE object, int size, void *out)
+{
+    W32BITMAP *b = own(object);
+    if (!b) return 0;
+    BITMAP bm = { 0, b->width, b->height, b->width * 4, 1, 32, b->bits };
+    memcpy(out, &bm, sizeof bm);
+    return sizeof bm;
+}
+
+/* Copies rows of 32-bit pixels: a negative height in the caller's BITMAPINFO asks for them
+ * top-down, a positive one bottom-up; start and lines count in that order. */
+int GetDIBits(HANDLE dc, HANDLE bitmap, uint32_t start, uint32_t lines, void *bits, void *info, uint32_t usage)
+{
+    W32BITMAP *b = own(bitmap);
+    if (!b) return 0;
+    int topDown = ((int32_t *)info)[2] < 0, stride = b->width * 4;
+    if (lines > b->height - start) lines = b->height - start;
+    for (uint32_t i = 0; i < lines; i++)
+    {
+        int row = topDown ? start + i : b->height - 1 - (start + i);
+        memcpy((uint8_t *)bits + (size_t)i * stride, b->bits + (size_t)row * stride, stride);
+    }
+    return lines;
+}
 HANDLE ImageList_GetIcon(HANDLE list, int index, uint32_t flags) { return NULL; }
 HRESULT SetWindowTheme(HANDLE hwnd, const WCHAR *app, const WCHAR *list) { return S_OK; }
 HRESULT DwmSetWindowAttribute(HANDLE hwnd, DWORD attribute, const void *value, DWORD size) { return S_OK; }

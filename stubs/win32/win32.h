@@ -1,6 +1,7 @@
 /* Stand-in for the Windows DLLs (kernel32, user32, shell32, shlwapi, comctl32, uxtheme, dwmapi,
  * gdi32, query, mpr) on Linux: types and helpers shared by the files of stubs/win32, which gcc
- * builds into libwin32.so (see Makefile; Obdara.exe.config maps the DLL names to it).
+ * builds into libwin32.so (see Makefile; Obdara.exe.config maps the DLL names to it), and the
+ * stand-in's own bitmap handle (made by shell.c's thumbnails, read and freed by ui.c's gdi32 calls).
  * Mono reads errno as the "last error" of a SetLastError import: the stand-in sets Win32 codes there. */
 #ifndef WIN32_STANDIN_H
 #define WIN32_STANDIN_H
@@ -45,4 +46,8 @@ int w32_writable(const char *path);
 int w32_copy_tree(const char *src, const char *dst);
 int w32_remove_tree(const char *path);
 int w32_move(const char *src, const char *dst);
+
+/* A bitmap handle of the stand-in: top-down rows of 32-bit BGRA pixels, known by its tag. */
+#define W32_BITMAP_TAG 0x504D4257   /* "WBMP" */
+typedef struct { uint32_t tag; int width, height; uint8_t bits[]; } W32BITMAP;
 #endif
