@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Obdara.Tests
 {
+    /// <summary>L'aperçu (Ctrl+P) d'une image, décodée par le shell (Thumbnails).</summary>
     public class ThumbnailTests
     {
         [Fact]
