@@ -153,11 +153,16 @@ namespace Obdara
                             // dispose the timer, icon, event and mutex.
                             if (hook == IntPtr.Zero) return;
                             // KeepAlive keeps the delegate reachable until after unhooking,
-                            // because native code holds only a pointer to it. Hiding the icon
-                            // removes it from the notification area at once.
+                            // because native code holds only a pointer to it. Unregistering waits
+                            // for a stop callback already running, whose BeginInvoke needs ui
+                            // alive. Hiding the icon removes it from the notification area at once.
                             try { Application.Run(app); }
                             finally
-                            { UnhookWindowsHookEx(hook); GC.KeepAlive(proc); wait.Unregister(null); region.Visible = false; }
+                            {
+                                UnhookWindowsHookEx(hook); GC.KeepAlive(proc);
+                                using (ManualResetEvent done = new ManualResetEvent(false)) { wait.Unregister(done); done.WaitOne(); }
+                                region.Visible = false;
+                            }
                         }
                         finally { check.Dispose(); }
                     }

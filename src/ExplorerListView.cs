@@ -112,6 +112,11 @@ namespace Obdara
             old?.Dispose();
             Invalidate();
         }
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            if (disposing) _rowSpacer?.Dispose();   // the control never frees a shared list
+        }
 
         // The last column soaks up any leftover width (as in File Explorer).
         // Width of column c at its natural breadth, i.e. without the fill.

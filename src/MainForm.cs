@@ -657,9 +657,10 @@ namespace Obdara
 			_queue.JobChanged += job =>
 			{
 				// The event can come before the handle exists or after disposal, and BeginInvoke
-				// needs a live handle. Work is posted to the UI thread.
+				// needs a live handle; it can also go away between the check and BeginInvoke, so a
+				// failure there is ignored. Work is posted to the UI thread.
 				if (IsDisposed || !IsHandleCreated) return;
-				BeginInvoke((Action)(() => { OnJobChanged(job); RetryAsAdmin(job); }));
+				try { BeginInvoke((Action)(() => { OnJobChanged(job); RetryAsAdmin(job); })); } catch (InvalidOperationException) { }
 			};
 			// The handle can go away between the check and BeginInvoke, so a failure there is
 			// ignored.

@@ -88,7 +88,7 @@ namespace Obdara
                     // Two copies one cycle apart make the loop seamless. For example, textW 400
                     // with gap 60 gives cycle 460, and _off wraps back into 0..459.
                     int gap = Ui.S(60), cycle = textW + gap;
-                    if (_off >= cycle) _off -= cycle;
+                    _off %= cycle;
                     int x = -(int)_off;
                     TextRenderer.DrawText(bg, _text, Font, new Rectangle(x, 0, textW + 4, Height), col, f);
                     TextRenderer.DrawText(bg, _text, Font, new Rectangle(x + cycle, 0, textW + 4, Height), col, f);

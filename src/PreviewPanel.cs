@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
@@ -218,12 +219,14 @@ internal sealed class PreviewPanel : UserControl
                         && data[i] != 12 && data[i] != 13 && data[i] != 27) return null;
                 // UTF-8 sans BOM, avec secours sur la page de code ANSI
                 text = new UTF8Encoding(false).GetString(data, 0, n);
-                // Replacement characters are tolerated only at the very end: the 65,536-byte cut
-                // can split a multibyte character. For example, a 3-byte character starting at
-                // byte 65,535 decodes as a trailing U+FFFD. One anywhere else means the text is
-                // not UTF-8, so the ANSI code page is used.
-                if (text.TrimEnd('�').IndexOf('\uFFFD') >= 0)
-                    text = Encoding.Default.GetString(data, 0, n);
+                // Replacement characters are tolerated only at the very end of a full buffer: the
+                // 65,536-byte cut can split a multibyte character. For example, a 3-byte character
+                // starting at byte 65,535 decodes as a trailing U+FFFD. One anywhere else, or at the
+                // end of a shorter file, means the text is not UTF-8, so the ANSI code page of the
+                // user's culture is used: Encoding.Default is UTF-8 itself under Mono or Windows'
+                // UTF-8 option.
+                if ((n == data.Length ? text.TrimEnd('�') : text).IndexOf('\uFFFD') >= 0)
+                    text = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.ANSICodePage).GetString(data, 0, n);
             }
             // CRLF is first folded to LF so existing pairs don't become CR CR LF. Every LF then
             // becomes CRLF for the multiline TextBox. A lone CR is left as is.

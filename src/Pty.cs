@@ -54,6 +54,7 @@ internal sealed class Pty : IDisposable
     private IntPtr _hPC, _hProc;
     private FileStream _in, _out;
     private int _closed;
+    private readonly object _procLock = new object();   // the process handle's close against Dispose's terminate
     /// <summary>
     /// Set false on the wait thread when the process exits, or by Dispose.
     /// </summary>
@@ -113,6 +114,8 @@ internal sealed class Pty : IDisposable
             // Only the process handle is kept, for the wait; the thread handle is closed at once.
             pty._hProc = pi.hProcess; CloseHandle(pi.hThread);
         }
+        // A failed launch closes the console and the pipes already made.
+        catch { pty.Dispose(); throw; }
         finally { DeleteProcThreadAttributeList(attrs); Marshal.FreeHGlobal(attrs); }
         return pty;
     }
@@ -141,6 +144,8 @@ internal sealed class Pty : IDisposable
     {
         WaitForSingleObject(_hProc, 0xFFFFFFFF);
         Alive = false;
+        // The process handle is closed once the process has ended, whether on its own or by Dispose.
+        lock (_procLock) { CloseHandle(_hProc); _hProc = IntPtr.Zero; }
         Thread.Sleep(200);   // laisser le temps de lire les derniers octets
         // Closing the console ends the output pipe, which lets ReadLoop leave its read.
         CloseConsole();
@@ -164,7 +169,7 @@ internal sealed class Pty : IDisposable
     public void Dispose()
     {
         Alive = false;
-        try { TerminateProcess(_hProc, 0); } catch { }
+        lock (_procLock) { try { TerminateProcess(_hProc, 0); } catch { } }
         CloseConsole();
         try { _in?.Dispose(); _out?.Dispose(); } catch { }
     }

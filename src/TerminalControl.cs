@@ -119,6 +119,7 @@ namespace Obdara
                 _scr = _altOn ? _alt : _main;
                 Cols = cols; Rows = rows; _top = 0; _bot = rows - 1;
                 _cx = Math.Min(_cx, cols - 1); _cy = Math.Min(_cy, rows - 1);
+                _sx = Math.Min(_sx, cols - 1); _sy = Math.Min(_sy, rows - 1);   // saved cursor too
                 _pending = false; _scroll = Math.Min(_scroll, _back.Count); _sel = false;
             }
             GridChanged?.Invoke(cols, rows);
@@ -338,7 +339,7 @@ namespace Obdara
                     break;
                 case 'S': ScrollUp(P(p, 0, 1)); break;
                 case 'T': ScrollDown(P(p, 0, 1)); break;
-                case 'm': Sgr(p); break;
+                case 'm': if (!priv) Sgr(p); break;   // CSI > … m: key modifier mode, not SGR
                 case 'r':
                     {
                         int t = P(p, 0, 1) - 1, b = P(p, 1, Rows) - 1;
@@ -347,7 +348,7 @@ namespace Obdara
                         break;
                     }
                 case 's': _sx = _cx; _sy = _cy; break;
-                case 'u': _cx = _sx; _cy = _sy; break;
+                case 'u': if (raw.Length == 0) { _cx = _sx; _cy = _sy; } break;   // CSI ?/>/</= … u: keyboard protocol
                 case 'n':
                     if (!priv && p.Count > 0 && p[0] == 6) _replies.Append("\x1b[").Append(_cy + 1).Append(';').Append(_cx + 1).Append('R'); // CPR
                     else if (!priv && p.Count > 0 && p[0] == 5) _replies.Append("\x1b[0n"); // status: ok

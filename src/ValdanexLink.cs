@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 
@@ -108,6 +109,8 @@ namespace Obdara
             return string.Join("  ·  ", parts);
         }
 
+        // One poll at a time: a command's poll and the timer's would otherwise overwrite each other.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void Poll()
         {
             // Any failure leaves these empty defaults: timeout, refused connection, wrong app, old

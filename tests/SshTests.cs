@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -53,6 +54,22 @@ namespace Obdara.Tests
                 Assert.Contains(expected, WaitFor(ssh.Terminal, expected));
                 Type(ssh.Terminal, "exit\r");
                 Assert.Contains(Ended, WaitFor(ssh.Terminal, Ended));
+            }
+        }
+
+        [Fact]
+        public void TerminalKeepsItsCursorThroughKeyboardModesAndTheAltScreen()
+        {
+            using (var t = new TerminalControl())
+            {
+                // CSI > … u et CSI ? u (protocole clavier) ne restaurent pas le curseur
+                t.Feed(Encoding.ASCII.GetBytes("ab\x1b[>1u\x1b[?uc"));
+                Assert.StartsWith("abc", Screen(t));
+                // curseur sauvé en bas à droite, écran alterné, grille rétrécie, retour : il reste dans la grille
+                t.Feed(Encoding.ASCII.GetBytes("\x1b[24;80H\x1b[?1049h"));
+                t.SetSize(40, 10);
+                t.Feed(Encoding.ASCII.GetBytes("\x1b[?1049lx"));
+                Assert.EndsWith("x", Screen(t));
             }
         }
 
