@@ -16,10 +16,10 @@ namespace Obdara
 	{
 		const string TempPrefix = "~s3b";
 
-		public static void Preview(System.Collections.Generic.IList<RenameItem> items, RenameRule r)
+		public static void Preview(IList<RenameItem> items, RenameRule r)
 		{
 			Regex re = null;
-			bool reOk = false;
+			bool reFailed = false;
 			if (r.Find.Length > 0)
 			{
 				try
@@ -28,21 +28,21 @@ namespace Obdara
 					// instead of a hang.
 					re = new Regex(r.UseRegex ? r.Find : Regex.Escape(r.Find), r.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None, TimeSpan.FromSeconds(1));
 				}
-				catch (ArgumentException) { reOk = true; }
+				catch (ArgumentException) { reFailed = true; }
 			}
 			long ctr = r.Start;
 			foreach (var it in items)
 			{
 				it.Error = null;
-				// -- 連番 --
-				string baseN = it.IsDir ? it.OldName : System.IO.Path.GetFileNameWithoutExtension(it.OldName);
-				string ext = it.IsDir ? "" : System.IO.Path.GetExtension(it.OldName).TrimStart('.');
+				// -- Numbering --
+				string baseN = it.IsDir ? it.OldName : Path.GetFileNameWithoutExtension(it.OldName);
+				string ext = it.IsDir ? "" : Path.GetExtension(it.OldName).TrimStart('.');
 				string nn = Expand(r.Mask, baseN, ext, ctr, r.Digits, it.Modified);
 				string ne = it.IsDir ? "" : Expand(r.ExtMask, baseN, ext, ctr, r.Digits, it.Modified);
 				// The counter advances for every item, including ones that later get an error, so
 				// numbers follow list position.
 				ctr += r.Step;
-				// -- 置換 --
+				// -- Find and replace --
 				try
 				{
 					if (re != null)
@@ -69,20 +69,20 @@ namespace Obdara
 				it.NewName = nm;
 				// When the pattern fails to compile, every item keeps its old name and is flagged
 				// "regex", so nothing can be applied.
-				if (reOk) { it.NewName = it.OldName; it.Error = "regex"; }
+				if (reFailed) { it.NewName = it.OldName; it.Error = "regex"; }
 				else if (it.Error == null && !ValidName(nm)) it.Error = "name";
 			}
 
-			// -- 重複 --
+			// -- Duplicates --
 			foreach (var g in items.Where((it) => it.Error == null).GroupBy((it) => it.Target, StringComparer.OrdinalIgnoreCase).Where((g) => g.Count() > 1))
 				foreach (var it in g) it.Error = "duplicate";
 
-			// -- 既存 --
+			// -- Existing names --
 			var transit = new HashSet<string>(items.Where((it) => it.Changed && it.Error == null).Select((it) => it.Path), StringComparer.OrdinalIgnoreCase);
 			// Targets in "transit" belong to items that are moved away first, so renaming onto
 			// another item's current name is not a conflict.
 			foreach (var it in items)
-				if (it.Error == null && it.Changed && !transit.Contains(it.Target) && (System.IO.File.Exists(it.Target) || System.IO.Directory.Exists(it.Target)))
+				if (it.Error == null && it.Changed && !transit.Contains(it.Target) && (File.Exists(it.Target) || Directory.Exists(it.Target)))
 					it.Error = "exists";
 		}
 
@@ -110,18 +110,18 @@ namespace Obdara
 				&& !Regex.IsMatch(n, @"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(\.|$)", RegexOptions.IgnoreCase);
 		}
 
-		public static int Apply(System.Collections.Generic.IList<RenameItem> items)
+		public static int Apply(IList<RenameItem> items)
 		{
 			// Apply only runs on a preview without errors.
-			if (items.Any((i) => i.Error != null)) throw new System.InvalidOperationException("preview has errors");
+			if (items.Any((i) => i.Error != null)) throw new InvalidOperationException("preview has errors");
 			var pend = items.Where((i) => i.Changed).ToList();
 			var done = new List<(string from, string to, bool dir)>();
 			try
 			{
-				// 一時名を経由するので名前の入れ換えも通る
-				var temps = pend.Select((i) => System.IO.Path.Combine(System.IO.Path.GetDirectoryName(i.Path), TempPrefix + Guid.NewGuid().ToString("N"))).ToList();
-				for (int k = 0; k < pend.Count; k++) move(pend[k].Path, temps[k], pend[k].IsDir, done);
-				for (int k = 0; k < pend.Count; k++) move(temps[k], pend[k].Target, pend[k].IsDir, done);
+				// Going through temporary names lets two items swap their names.
+				var temps = pend.Select((i) => Path.Combine(Path.GetDirectoryName(i.Path), TempPrefix + Guid.NewGuid().ToString("N"))).ToList();
+				for (int k = 0; k < pend.Count; k++) Move(pend[k].Path, temps[k], pend[k].IsDir, done);
+				for (int k = 0; k < pend.Count; k++) Move(temps[k], pend[k].Target, pend[k].IsDir, done);
 			}
 			catch
 			{
@@ -130,18 +130,18 @@ namespace Obdara
 				for (int k = done.Count - 1; k >= 0; k--)
 					try
 					{
-						if (done[k].dir) System.IO.Directory.Move(done[k].to, done[k].from);
-						else System.IO.File.Move(done[k].to, done[k].from);
+						if (done[k].dir) Directory.Move(done[k].to, done[k].from);
+						else File.Move(done[k].to, done[k].from);
 					}
-					catch { } // ロールバックはベストエフォート
+					catch { } // The rollback is best effort.
 				throw;
 			}
 			return pend.Count;
 		}
 
-		static void move(string from, string to, bool dir, List<(string from, string to, bool dir)> log)
+		static void Move(string from, string to, bool dir, List<(string from, string to, bool dir)> log)
 		{
-			if (dir) System.IO.Directory.Move(from, to); else System.IO.File.Move(from, to);
+			if (dir) Directory.Move(from, to); else File.Move(from, to);
 			// A move is logged only after it succeeds, so rollback never reverses a move that did
 			// not happen.
 			log.Add((from, to, dir));
@@ -149,45 +149,44 @@ namespace Obdara
 	}
 
 	// ---------------------------------------------------------------
-	//  走査
+	//  File walk
 	// ---------------------------------------------------------------
 	internal static class FileWalk
 	{
-		// .NET Framework の FileAttributes には無い値
+		// Values that .NET Framework's FileAttributes lacks
 		const FileAttributes RecallOnOpen = (FileAttributes)0x40000;
 		const FileAttributes RecallOnDataAccess = (FileAttributes)0x400000;
 
 		/// <summary>
 		/// Reading such a file could trigger a recall, so callers skip hashing it.
 		/// </summary>
-		public static bool IsCloud(System.IO.FileSystemInfo f) { return (f.Attributes & (FileAttributes.Offline | RecallOnDataAccess | RecallOnOpen)) != 0; }
-		public static bool IsLink(System.IO.FileSystemInfo f) { return (f.Attributes & FileAttributes.ReparsePoint) != 0; }
+		public static bool IsCloud(FileSystemInfo f) { return (f.Attributes & (FileAttributes.Offline | RecallOnDataAccess | RecallOnOpen)) != 0; }
+		public static bool IsLink(FileSystemInfo f) { return (f.Attributes & FileAttributes.ReparsePoint) != 0; }
 
-		// DirectoryInfo と FileInfo の両方を出す
-		public static IEnumerable<System.IO.FileSystemInfo> All(string root, bool recurse, ICollection<string> errors, CancellationToken ct)
+		// Yields both DirectoryInfo and FileInfo
+		public static IEnumerable<FileSystemInfo> All(string root, bool recurse, ICollection<string> errors, CancellationToken ct)
 		{
 			// This is a depth-first walk with a stack. The root itself is not yielded, and errors
 			// are collected lazily as the sequence is enumerated.
-			var q = new Stack<System.IO.DirectoryInfo>();
-			q.Push(new System.IO.DirectoryInfo(root));
+			var q = new Stack<DirectoryInfo>();
+			q.Push(new DirectoryInfo(root));
 			while (q.Count > 0)
 			{
 				ct.ThrowIfCancellationRequested();
 				var d = q.Pop();
-				System.IO.FileSystemInfo[] infos;
+				FileSystemInfo[] infos;
 				try { infos = d.GetFileSystemInfos(); }
-				catch (Exception e) when (e is System.IO.IOException || e is UnauthorizedAccessException || e is System.Security.SecurityException)
+				catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is System.Security.SecurityException)
 				{
-					// 権限で止まったら続ける。走査全体を殺さない
-					var store = errors;
-					if (store != null) store.Add(d.FullName + " : " + e.Message);
+					// A folder that can't be read is skipped; it doesn't stop the whole walk.
+					if (errors != null) errors.Add(d.FullName + " : " + e.Message);
 					continue;
 				}
 				foreach (var info in infos)
 				{
 					if (recurse)
 					{
-						var sub = info as System.IO.DirectoryInfo;
+						var sub = info as DirectoryInfo;
 						// Reparse-point directories are not descended, which keeps link cycles
 						// from looping.
 						if (sub != null && !IsLink(sub)) q.Push(sub);
@@ -199,14 +198,14 @@ namespace Obdara
 	}
 
 	// ---------------------------------------------------------------
-	//  フォルダ比較
+	//  Folder comparison
 	// ---------------------------------------------------------------
 	internal sealed class DiffItem
 	{
 		public string Relative;
-		public System.IO.FileSystemInfo Left, Right;
+		public FileSystemInfo Left, Right;
 		public DiffStatus Status;
-		public bool IsDir { get { var f = Left ?? Right; return f is System.IO.DirectoryInfo; } }
+		public bool IsDir { get { var f = Left ?? Right; return f is DirectoryInfo; } }
 		public bool TypeClash { get { return Left != null && Right != null && Left.GetType() != Right.GetType(); } }
 	}
 
@@ -229,14 +228,14 @@ namespace Obdara
 
 				foreach (var name in l.Keys.Union(r.Keys, StringComparer.OrdinalIgnoreCase))
 				{
-					System.IO.FileSystemInfo a, b;
+					FileSystemInfo a, b;
 					l.TryGetValue(name, out a);
 					r.TryGetValue(name, out b);
 					var it = new DiffItem { Relative = Path.Combine(rel, name), Left = a, Right = b };
 					if (a == null) { it.Status = DiffStatus.OnlyRight; }
 					else if (b == null) { it.Status = DiffStatus.OnlyLeft; }
 					else if (it.TypeClash) { it.Status = DiffStatus.Different; }
-					else if (a is System.IO.DirectoryInfo)
+					else if (a is DirectoryInfo)
 					{
 						if (recurse && !FileWalk.IsLink(a) && !FileWalk.IsLink(b))
 							q.Push(it.Relative);
@@ -246,8 +245,8 @@ namespace Obdara
 					}
 					else
 					{
-						try { it.Status = Status((System.IO.FileInfo)a, (System.IO.FileInfo)b, byContent, ct); }
-						catch (Exception e) when (e is System.IO.IOException || e is UnauthorizedAccessException)
+						try { it.Status = Status((FileInfo)a, (FileInfo)b, byContent, ct); }
+						catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
 						{
 							if (errors != null) errors.Add(it.Relative + " : " + e.Message);
 							continue;
@@ -259,25 +258,25 @@ namespace Obdara
 			return result.OrderBy(i => i.Relative, StringComparer.CurrentCultureIgnoreCase).ToList();
 		}
 
-		static Dictionary<string, System.IO.FileSystemInfo> List(string dir, ICollection<string> errors)
+		static Dictionary<string, FileSystemInfo> List(string dir, ICollection<string> errors)
 		{
 			try
 			{
-				var d = new System.IO.DirectoryInfo(dir);
+				var d = new DirectoryInfo(dir);
 				return d.GetFileSystemInfos().ToDictionary((f) => f.Name, StringComparer.OrdinalIgnoreCase);
 			}
-			catch (Exception e) when (e is System.IO.IOException || e is UnauthorizedAccessException || e is ArgumentException)
+			catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException)
 			{
 				if (errors != null) errors.Add(dir + " : " + e.Message);
 				return null;
 			}
 		}
 
-		static DiffStatus Status(System.IO.FileInfo a, System.IO.FileInfo b, bool byContent, CancellationToken ct)
+		static DiffStatus Status(FileInfo a, FileInfo b, bool byContent, CancellationToken ct)
 		{
 			double dt = (a.LastWriteTimeUtc - b.LastWriteTimeUtc).TotalSeconds;
 			// Example: times 1.5 s apart count as equal, 2.5 s apart do not.
-			bool sameTime = Math.Abs(dt) <= 2; // FAT32 は 2 秒
+			bool sameTime = Math.Abs(dt) <= 2; // FAT32 keeps times to 2 s
 			// Cloud files are never "Same" by content. They fall through to the time check.
 			if (a.Length == b.Length && (byContent
 				? (!FileWalk.IsCloud(a) && !FileWalk.IsCloud(b) && Hash(a.FullName, long.MaxValue, ct) == Hash(b.FullName, long.MaxValue, ct))
@@ -288,7 +287,7 @@ namespace Obdara
 			return DiffStatus.Different;
 		}
 
-		// 先頭 limit バイトまでの SHA-256
+		// SHA-256 of the first limit bytes
 		public static string Hash(string path, long limit, CancellationToken ct)
 		{
 			using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, FileOptions.SequentialScan))
@@ -359,20 +358,20 @@ namespace Obdara
 	}
 
 	// ---------------------------------------------------------------
-	//  重複ファイル探し
+	//  Duplicate files
 	// ---------------------------------------------------------------
 	internal static class Duplicates
 	{
-		public static List<List<System.IO.FileInfo>> Find(IEnumerable<string> roots, Func<string, string> identity, ICollection<string> errors, Action<string> progress, CancellationToken ct)
+		public static List<List<FileInfo>> Find(IEnumerable<string> roots, Func<string, string> identity, ICollection<string> errors, Action<string> progress, CancellationToken ct)
 		{
 			var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-			var files = new List<System.IO.FileInfo>();
+			var files = new List<FileInfo>();
 			foreach (var root in roots)
-				foreach (var f in FileWalk.All(root, true, errors, ct).OfType<System.IO.FileInfo>())
+				foreach (var f in FileWalk.All(root, true, errors, ct).OfType<FileInfo>())
 					if (!FileWalk.IsLink(f) && !FileWalk.IsCloud(f) && f.Length > 0 && seen.Add(f.FullName))
 						files.Add(f);
 
-			var result = new List<List<System.IO.FileInfo>>();
+			var result = new List<List<FileInfo>>();
 			foreach (var bySize in files.GroupBy((f) => f.Length).Where((g) => g.Count() > 1).OrderByDescending((g) => g.Key))
 			{
 				foreach (var small in Split(bySize, 1 << 16, errors, progress, ct))
@@ -381,7 +380,7 @@ namespace Obdara
 					// full-hash pass is skipped.
 					foreach (var group in bySize.Key <= (1 << 16) ? new[] { small } : Split(small, long.MaxValue, errors, progress, ct))
 					{
-						// 同じ identity のものは 1 件にまとめる
+						// Files with the same identity count once.
 						var g = identity == null ? group : group.GroupBy((f) => identity(f.FullName) ?? f.FullName, StringComparer.OrdinalIgnoreCase).Select((x) => x.First()).ToList();
 						if (g.Count > 1) result.Add(g.OrderBy((f) => f.FullName, StringComparer.CurrentCultureIgnoreCase).ToList());
 					}
@@ -390,20 +389,20 @@ namespace Obdara
 			return result;
 		}
 
-		static IEnumerable<List<System.IO.FileInfo>> Split(IEnumerable<System.IO.FileInfo> files, long limit, ICollection<string> errors, Action<string> progress, CancellationToken ct)
+		static IEnumerable<List<FileInfo>> Split(IEnumerable<FileInfo> files, long limit, ICollection<string> errors, Action<string> progress, CancellationToken ct)
 		{
-			var byHead = new Dictionary<string, List<System.IO.FileInfo>>();
+			var byHead = new Dictionary<string, List<FileInfo>>();
 			foreach (var f in files)
 			{
 				if (progress != null) progress(f.FullName);
 				try
 				{
 					var h = FolderCompare.Hash(f.FullName, limit, ct);
-					List<System.IO.FileInfo> g;
-					if (!byHead.TryGetValue(h, out g)) byHead[h] = g = new List<System.IO.FileInfo>();
+					List<FileInfo> g;
+					if (!byHead.TryGetValue(h, out g)) byHead[h] = g = new List<FileInfo>();
 					g.Add(f);
 				}
-				catch (Exception e) when (e is System.IO.IOException || e is UnauthorizedAccessException)
+				catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
 				{
 					if (errors != null) errors.Add(f.FullName + " : " + e.Message);
 				}
@@ -415,7 +414,7 @@ namespace Obdara
 	}
 
 	// ---------------------------------------------------------------
-	//  メディアのトラック情報
+	//  Media track information
 	// ---------------------------------------------------------------
 	sealed class MediaTrack
 	{
