@@ -47,8 +47,8 @@ namespace Obdara
 		public MainForm(string[] args)
 		{
 			// helpers de construction des barres
-			ToolStripMenuItem Tool(string text, string keys, Action en) =>
-				new ToolStripMenuItem(text, null, (_, ____) => en()) { ShortcutKeyDisplayString = keys };
+			ToolStripMenuItem Tool(string text, string keys, Action onClick) =>
+				new ToolStripMenuItem(text, null, (_, __) => onClick()) { ShortcutKeyDisplayString = keys };
 			ToolStripDropDownButton Drop(string text, char glyph, Color ft) => new ToolStripDropDownButton(text, Ui.Glyph(glyph, ft, Ui.CmdIcon))
 			{
 				ShowDropDownArrow = true,
@@ -134,13 +134,13 @@ namespace Obdara
 				// The path is taken when the menu opens, so the toggle acts on the folder shown at
 				// that moment. It is disabled on This PC or when there is no path.
 				var cur = _active.CurrentPath;
-				bool okToLink = cur != null && !_active.IsThisPC;
-				bool isFav = okToLink && Favorites.IsManual(cur);
+				bool canToggle = cur != null && !_active.IsThisPC;
+				bool isFav = canToggle && Favorites.IsManual(cur);
 				// item d'état en tête : l'ajout / le retrait se fait juste ici
 				favs.DropDownItems.Add(new ToolStripMenuItem(isFav
 					? Lang.T("Retirer ce dossier des favoris", "Remove this folder from favorites")
 					: Lang.T("Ajouter ce dossier aux favoris", "Add this folder to favorites"),
-					null, (_, __) => Favorites.Toggle(cur)) { Enabled = okToLink });
+					null, (_, __) => Favorites.Toggle(cur)) { Enabled = canToggle });
 				var manual = Favorites.Manual;
 				if (manual.Count > 0) favs.DropDownItems.Add(new ToolStripSeparator());
 				foreach (var p in manual)
@@ -158,8 +158,8 @@ namespace Obdara
 			{
 				Tool(Lang.T("Renommage en masse…", "Batch rename…"), "Ctrl+M", BatchRenameSelection),
 				new ToolStripSeparator(),
-				Tool(Lang.T("Rechercher dans ce dossier et ses sous-dossiers…", "Search this folder and subfolders…"), "Ctrl+Shift+F", () => OpenSearch(1)),
-				Tool(Lang.T("Rechercher sur tous les disques…", "Search all drives…"), "Ctrl+K", () => OpenSearch(2)),
+				Tool(Lang.T("Rechercher dans ce dossier et ses sous-dossiers…", "Search this folder and subfolders…"), "Ctrl+Shift+F", () => OpenSearch(SearchForm.ScopeTree)),
+				Tool(Lang.T("Rechercher sur tous les disques…", "Search all drives…"), "Ctrl+K", () => OpenSearch(SearchForm.ScopeComputer)),
 				Tool(Lang.T("Rechercher les doublons…", "Find duplicates…"), "Ctrl+Shift+D", FindDuplicates),
 				Tool(Lang.T("Comparer et synchroniser les panneaux…", "Compare and synchronize panes…"), "Ctrl+Shift+C", ComparePanes),
 				Tool(Lang.T("Sommes de contrôle MD5 / SHA-256…", "MD5 / SHA-256 checksums…"), "Ctrl+Shift+H", Checksums),
@@ -498,9 +498,8 @@ namespace Obdara
 				};
 				it.Click += (_, __) =>
 				{
-					int p2 = p;
-					Opacity = p2 / 100.0;
-					Settings.Set("Opacity", p2);
+					Opacity = p / 100.0;
+					Settings.Set("Opacity", p);
 					foreach (ToolStripMenuItem o in miOp.DropDownItems) o.Checked = o == it;
 				};
 				miOp.DropDownItems.Add(it);
@@ -546,7 +545,7 @@ namespace Obdara
 						// Visits count only after Load, so restoring tabs at startup does not
 						// raise the folders' counts. This PC and archive paths are never counted.
 						if (_started && !x.IsThisPC && !x.IsArchive) Favorites.Visit(x.CurrentPath);
-						if (x == _active) _navPane?.SetCurrent(x.IsHome ? "::HOME" : x.CurrentPath);
+						if (x == _active) _navPane?.SetCurrent(x.IsHome ? AddressBar.Home : x.CurrentPath);
 					};
 					// hérite des préférences de l'onglet d'où il est ouvert
 					var from = _tabs[idx]?.Current;
@@ -772,20 +771,20 @@ namespace Obdara
 			// Drive buttons go just after the favourites button. If it is not in the bar, IndexOf
 			// gives -1 and they go first.
 			int at = _commands.Items.IndexOf(_favsBtn) + 1;
-			foreach (var d in System.IO.DriveInfo.GetDrives())
+			foreach (var d in DriveInfo.GetDrives())
 			{
 				string letter = d.Name.TrimEnd('\\');
 				string label = "";
 				string root = d.Name;
-				if (d.DriveType != System.IO.DriveType.Network)
+				if (d.DriveType != DriveType.Network)
 				{
 					// Network drives are not queried, and a drive that is not ready, or fails to
 					// report, gets no label.
 					try { if (d.IsReady) label = d.VolumeLabel; } catch { }
 				}
-				char icon = d.DriveType == System.IO.DriveType.Network ? '\xE8CE'
-					: d.DriveType == System.IO.DriveType.Removable ? '\xE88E'
-					: d.DriveType == System.IO.DriveType.CDRom ? '\xE958' : '\xEDA2';
+				char icon = d.DriveType == DriveType.Network ? '\xE8CE'
+					: d.DriveType == DriveType.Removable ? '\xE88E'
+					: d.DriveType == DriveType.CDRom ? '\xE958' : '\xEDA2';
 				var b = new ToolStripButton(letter, Ui.Glyph(icon, Color.FromArgb(0, 120, 215), Ui.CmdIcon),
 					(_, __) =>
 					{
@@ -828,7 +827,7 @@ namespace Obdara
 			// The special paths "::PC", "::NET" and "::HOME" are kept as they are. Any other path
 			// falls back to the user's profile when its share does not answer, or when it is
 			// neither an existing folder nor a path inside an archive.
-			return path != "::PC" && path != "::NET" && path != "::HOME"
+			return path != AddressBar.ThisPC && path != AddressBar.Network && path != AddressBar.Home
 				&& (!NetShare.Answers(path) || !(Directory.Exists(path) || Archives.Split(path, out _, out _)))
 				? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) : path;
 		}
@@ -910,7 +909,7 @@ namespace Obdara
 		{
 			_active = pane;
 			foreach (var p in AllPanes) p.IsActive = (p == pane);
-			_navPane?.SetCurrent(pane.IsHome ? "::HOME" : pane.CurrentPath);
+			_navPane?.SetCurrent(pane.IsHome ? AddressBar.Home : pane.CurrentPath);
 			return pane;
 		}
 
@@ -1070,15 +1069,15 @@ namespace Obdara
 		private void OpenSearch(int scope)
 		{
 			// depuis une archive, on cherche autour du dossier qui la contient
-			string base_ = _active.IsThisPC ? null : _active.IsArchive
-				? System.IO.Path.GetDirectoryName(Archives.Split(_active.CurrentPath, out var archive, out _) ? archive : _active.CurrentPath)
+			string folder = _active.IsThisPC ? null : _active.IsArchive
+				? Path.GetDirectoryName(Archives.Split(_active.CurrentPath, out var archive, out _) ? archive : _active.CurrentPath)
 				: _active.CurrentPath;
 			// From This PC there is no base folder. From inside an archive, the search starts in
 			// the folder that holds the archive file.
-			var form = new SearchForm(base_, scope, path =>
+			var form = new SearchForm(folder, scope, path =>
 			{
 				// ouvre le dossier contenant, le fichier pré-sélectionné
-				_active.Navigate(System.IO.Path.GetDirectoryName(path) ?? path, true, path);
+				_active.Navigate(Path.GetDirectoryName(path) ?? path, true, path);
 				Activate();
 				_active.FocusList();
 			});
@@ -1136,8 +1135,8 @@ namespace Obdara
 			}
 			// Ordered by screen position, so the compare dialog's left folder is the pane shown on
 			// the left, whichever is active.
-			if (left.PointToScreen(System.Drawing.Point.Empty).X
-				> right.PointToScreen(System.Drawing.Point.Empty).X)
+			if (left.PointToScreen(Point.Empty).X
+				> right.PointToScreen(Point.Empty).X)
 				(left, right) = (right, left);
 			using (var dlg = new CompareForm(left.CurrentPath, right.CurrentPath, _queue)) dlg.ShowDialog(this);
 		}
@@ -1265,7 +1264,7 @@ namespace Obdara
 			using (var dlg = new PlacesForm(m.Success ? m.Value : null)) dlg.ShowDialog(this);
 			// ce PC et Mes dossiers doivent refléter les lecteurs fraîchement montés
 			foreach (var p in AllPanes)
-				if (p.CurrentPath == "::PC" || p.IsHome) p.Reload(true);
+				if (p.CurrentPath == AddressBar.ThisPC || p.IsHome) p.Reload(true);
 		}
 
 		// Ouvre le dossier courant dans l'Explorateur Windows
@@ -1273,7 +1272,7 @@ namespace Obdara
 		{
 			try
 			{
-				Process.Start("explorer.exe", _active.CurrentPath == "::NET" ? "shell:NetworkPlacesFolder"
+				Process.Start("explorer.exe", _active.CurrentPath == AddressBar.Network ? "shell:NetworkPlacesFolder"
 					: _active.IsThisPC ? "shell:MyComputerFolder" : "\"" + _active.CurrentPath + "\"");
 			}
 			catch { }
@@ -1299,7 +1298,7 @@ namespace Obdara
 		}
 
 		// Bouton de la barre de commandes : glyphe, texte facultatif, info-bulle
-		internal static System.Windows.Forms.ToolStripButton CmdButton(string text, char glyph, Color c,
+		internal static ToolStripButton CmdButton(string text, char glyph, Color c,
 			string tip, Action a, bool showText = true)
 		{
 			// Image-only buttons still show their text through the tooltip.
@@ -1318,7 +1317,7 @@ namespace Obdara
 			// Only the second pane starts in Downloads, falling back to This PC. The others start
 			// in the user's profile.
 			if (i != 1) return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-			return Native.KnownFolder(Native.FOLDERID_Downloads) ?? "::PC";
+			return Native.KnownFolder(Native.FOLDERID_Downloads) ?? AddressBar.ThisPC;
 		}
 
 		private void About()
@@ -1447,7 +1446,7 @@ namespace Obdara
 					break;
 
 				case Keys.Alt | Keys.Home:
-					_active.Navigate("::HOME", true); _active.FocusList();
+					_active.Navigate(AddressBar.Home, true); _active.FocusList();
 					return true; // accueil : Mes dossiers
 
 				case Keys.F3:
@@ -1490,11 +1489,11 @@ namespace Obdara
 					return true;
 
 				case Keys.Control | Keys.Shift | Keys.F:
-					OpenSearch(1);
+					OpenSearch(SearchForm.ScopeTree);
 					return true;
 
 				case Keys.Control | Keys.K:
-					OpenSearch(2);
+					OpenSearch(SearchForm.ScopeComputer);
 					return true;
 
 				case Keys.Control | Keys.Shift | Keys.D:
@@ -1565,7 +1564,7 @@ namespace Obdara
 			if (b != null)
 			{
 				// The stored format is "x,y,width,height". An unreadable number becomes 0, which
-				// fails the size check above.
+				// fails the size check below.
 				var n = b.Split(',').Select(x => int.TryParse(x, out int v) ? v : 0).ToArray();
 				if (n.Length == 4 && n[2] > 200 && n[3] > 200)
 				{
