@@ -104,7 +104,7 @@ namespace Obdara
             if (p.HasSession) return p.SessionTitle;
             if (p.CurrentPath == null) return "…";
             if (p.IsHome) return Lang.T("Accueil", "Home");
-            if (p.CurrentPath == "::NET") return Lang.T("Réseau", "Network");
+            if (p.CurrentPath == AddressBar.Network) return Lang.T("Réseau", "Network");
             if (p.IsThisPC) return Lang.T("Ce PC", "This PC");
             string n = Path.GetFileName(p.CurrentPath);
             // GetFileName is empty for a root such as "C:\", so the whole path is shown instead.
@@ -125,7 +125,6 @@ namespace Obdara
             int at = 0;
             foreach (FilePane p in _panes)
             {
-                FilePane pane = p;
                 var tb = new ToolStripButton(Title(p)) {
                     Checked = ReferenceEquals(p, Current), Padding = new Padding(Ui.S(6), 0, Ui.S(6), 0),
                     ToolTipText = p.IsThisPC ? Title(p) : p.CurrentPath, AutoToolTip = false, Tag = "tab"
@@ -135,13 +134,13 @@ namespace Obdara
                 tb.MouseDown += delegate(object s, MouseEventArgs e) {
                     // Deferred because closing rebuilds the strip, which disposes this button
                     // while its own handler is still running.
-                    if (e.Button == MouseButtons.Left && e.Clicks == 2) BeginInvoke(new Action(delegate { CloseTab(pane); }));
+                    if (e.Button == MouseButtons.Left && e.Clicks == 2) BeginInvoke(new Action(delegate { CloseTab(p); }));
                 };
                 // A left release selects even on the first click of a double-click.
                 tb.MouseUp += delegate(object s, MouseEventArgs e) {
-                    if (e.Button == MouseButtons.Middle) CloseTab(pane);
-                    else if (e.Button == MouseButtons.Right) TabMenu(pane).Show(Cursor.Position);
-                    else { Select(pane); pane.FocusList(); }
+                    if (e.Button == MouseButtons.Middle) CloseTab(p);
+                    else if (e.Button == MouseButtons.Right) TabMenu(p).Show(Cursor.Position);
+                    else { Select(p); p.FocusList(); }
                 };
                 _strip.Items.Insert(at++, tb);
             }

@@ -48,7 +48,6 @@ namespace Obdara
             reconnect = Check(Lang.T("Se reconnecter à l'ouverture de session",
                 "Reconnect at sign-in"), true);
             other = Check(Lang.T("Autres identifiants", "Other credentials"), false);
-            map = null;
             map = TopButton(Lang.T("Connecter le lecteur", "Map drive"), async delegate
             {
                 var addr = address.Text.Trim();
@@ -151,7 +150,7 @@ namespace Obdara
             BottomButton(Lang.T("Explorer le réseau", "Browse the network"), delegate
             {
                 Close();
-                NetPlaces.ActivePane().Navigate("::NET", true);
+                NetPlaces.ActivePane().Navigate(AddressBar.Network, true);
                 NetPlaces.ActivePane().FocusList();
             });
             BottomButton(Lang.T("Retirer de la liste", "Remove from list"), delegate
