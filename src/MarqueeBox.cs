@@ -65,7 +65,6 @@ namespace Obdara
             g.Clear(BackColor);
             Rectangle text = TextArea;
             TextFormatFlags f = TextFormatFlags.NoPadding | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter;
-            int textW = _textW;
             if (_fixed.Length > 0)
                 TextRenderer.DrawText(g, _fixed, Font, new Rectangle(Ui.S(22), 0, FixedWidth, Height),
                     _online ? Ui.Fore : Ui.TextGray, f | TextFormatFlags.EndEllipsis);
@@ -77,23 +76,22 @@ namespace Obdara
                 if (_bmp != null) _bmp.Dispose();
                 _bmp = new Bitmap(text.Width, Math.Max(1, Height));
             }
-            Bitmap bmp = _bmp;
-            using (Graphics bg = Graphics.FromImage(bmp))
+            using (Graphics bg = Graphics.FromImage(_bmp))
             {
                 bg.Clear(BackColor);
-                if (textW <= text.Width)
+                if (_textW <= text.Width)
                     TextRenderer.DrawText(bg, _text, Font, new Rectangle(0, 0, text.Width, Height), col, f);
                 else
                 {
-                    // Two copies one cycle apart make the loop seamless. For example, textW 400
+                    // Two copies one cycle apart make the loop seamless. For example, _textW 400
                     // with gap 60 gives cycle 460, and _off wraps back into 0..459.
-                    int gap = Ui.S(60), cycle = textW + gap;
+                    int gap = Ui.S(60), cycle = _textW + gap;
                     _off %= cycle;
                     int x = -(int)_off;
-                    TextRenderer.DrawText(bg, _text, Font, new Rectangle(x, 0, textW + 4, Height), col, f);
-                    TextRenderer.DrawText(bg, _text, Font, new Rectangle(x + cycle, 0, textW + 4, Height), col, f);
+                    TextRenderer.DrawText(bg, _text, Font, new Rectangle(x, 0, _textW + 4, Height), col, f);
+                    TextRenderer.DrawText(bg, _text, Font, new Rectangle(x + cycle, 0, _textW + 4, Height), col, f);
                 }
-                g.DrawImageUnscaled(bmp, text.Left, 0);
+                g.DrawImageUnscaled(_bmp, text.Left, 0);
             }
             g.SmoothingMode = SmoothingMode.AntiAlias;
             using (var bg = new SolidBrush(BackColor)) g.FillRectangle(bg, 0, 0, Ui.S(22), Height);
