@@ -118,10 +118,9 @@ namespace Obdara
                 (string verS, int layer, long bitrate, int rate, int channels, int samples, int size) f;
                 if (!Frame(buf, i, out f)) continue;
                 // Require a second frame header right after it, where the buffer holds one.
-                (string verS, int layer, long bitrate, int rate, int channels, int samples, int size) f2;
                 // A frame too close to the buffer end to check its successor is accepted on its
                 // own header.
-                if (i + f.size + 4 <= buf.Length && !Frame(buf, i + f.size, out f2)) continue;
+                if (i + f.size + 4 <= buf.Length && !Frame(buf, i + f.size, out _)) continue;
                 Container = "MP3";
                 var t = new MediaTrack{Kind = 'a', Codec = "MPEG-" + f.verS + " Layer " + new string('I', f.layer),
                     SampleRate = f.rate, Channels = f.channels};
@@ -140,7 +139,7 @@ namespace Obdara
                 if (frames > 0)
                 {
                     // Example: 10,000 frames × 1152 samples / 44100 Hz ≈ 261.2 s.
-                    Seconds = frames * (long)f.samples / (double)f.rate;
+                    Seconds = frames * f.samples / (double)f.rate;
                     // Only "Xing" marks the stream variable. With "Info", the frame header's
                     // bitrate is kept.
                     Variable = xm == "Xing";
@@ -173,7 +172,7 @@ namespace Obdara
         // reserved combinations that random data produces, so false syncs are rare.
         private static bool Frame(byte[] b, int i, out (string verS, int layer, long bitrate, int rate, int channels, int samples, int size) f)
         {
-            f = default((string verS, int layer, long bitrate, int rate, int channels, int samples, int size));
+            f = default;
             if (i + 4 > b.Length || b[i] != 255 || (b[i + 1] & 0xE0) != 0xE0) return false;
             int ver = (b[i + 1] >> 3) & 3, layer = 4 - ((b[i + 1] >> 1) & 3), bri = b[i + 2] >> 4, rix = (b[i + 2] >> 2) & 3;
             // Reserved version, layer and rate values are rejected. Indexes 0 and 15 have no entry
@@ -214,8 +213,8 @@ namespace Obdara
                     int enc = b[p + 10];
                     // Encoding byte: 0 is Latin-1, 1 is UTF-16 with a byte-order mark, 2 is
                     // UTF-16BE and 3 is UTF-8.
-                    Encoding e = enc == 3 ? (Encoding)Encoding.UTF8 : enc == 2 ? (Encoding)Encoding.BigEndianUnicode
-                        : enc == 1 ? (Encoding)Encoding.Unicode : Encoding.GetEncoding(28591);
+                    Encoding e = enc == 3 ? Encoding.UTF8 : enc == 2 ? Encoding.BigEndianUnicode
+                        : enc == 1 ? Encoding.Unicode : Encoding.GetEncoding(28591);
                     int start = p + 11, n = size - 1;
                     // With encoding 1, a leading FE means big-endian. The two-byte byte-order mark
                     // is skipped either way.
@@ -289,10 +288,10 @@ namespace Obdara
                     {
                         t = new MediaTrack{Kind = kind, Codec = kind == 'v' ? FourCc(b, 4) : ""};
                         Tracks.Add(t);
-                        long rate = LE(b, 20, 4), scale = LE(b, 24, 4), length = LE(b, 32, 4);
+                        long scale = LE(b, 20, 4), rate = LE(b, 24, 4), length = LE(b, 32, 4);
                         if (kind == 'v' && rate > 0 && scale > 0)
                         {
-                            t.Fps = scale / (double)rate;
+                            t.Fps = rate / (double)scale;
                             Seconds = length / t.Fps;
                         }
                     }
@@ -490,7 +489,7 @@ namespace Obdara
                 if (b.type == type) return b;
             // A null type means the box is absent. Callers test type == null, and Body returns an
             // empty array for it.
-            return default((string type, long at, long size));
+            return default;
         }
 
         private static byte[] Body(Stream s, (string type, long at, long size) b, int max)
@@ -525,7 +524,7 @@ namespace Obdara
                 string hdlr = Ascii(Body(s, Box(s, mdia, "hdlr"), 12), 8, 4);
                 char kind = hdlr == "vide" ? 'v' : hdlr == "soun" ? 'a' : (hdlr == "sbtl" || hdlr == "subt" || hdlr == "text") ? 's' : ' ';
                 var mi = Box(s, mdia, "minf");
-                var stbl = mi.type != null ? Box(s, mi, "stbl") : default((string type, long at, long size));
+                var stbl = mi.type != null ? Box(s, mi, "stbl") : default;
                 if (kind == ' ' || stbl.type == null) continue;
                 byte[] mdhd = Body(s, Box(s, mdia, "mdhd"), 40);
                 double seconds = Duration(mdhd);
