@@ -21,8 +21,8 @@ namespace Obdara
         const int MaxBack = 5000;
         const byte Bold = 1, Underline = 2, Reverse = 4;
 
-        TerminalControl.Cell[][] _scr, _main, _alt;
-        readonly List<TerminalControl.Cell[]> _back = new List<TerminalControl.Cell[]>();   // scrollback (main screen only)
+        Cell[][] _scr, _main, _alt;
+        readonly List<Cell[]> _back = new List<Cell[]>();   // scrollback (main screen only)
         int _cx, _cy, _top, _bot, _sx, _sy;
         int _scroll;                           // lines scrolled back from bottom
         int _pf = Def, _pb = Def;              // current SGR colours
@@ -371,8 +371,7 @@ namespace Obdara
                 case 25: _curVis = on; break;
                 case 2004: _bracket = on; break;
                 case 47: case 1047: case 1049:
-                    bool save = m == 1049;
-                    SwitchAlt(on, save);
+                    SwitchAlt(on, m == 1049);
                     break;
             }
         }
@@ -666,7 +665,7 @@ namespace Obdara
             Settings.Save();
         }
 
-        void Cellat(MouseEventArgs e, out int abs, out int col)
+        void CellAt(MouseEventArgs e, out int abs, out int col)
         {
             col = Math.Max(0, Math.Min(Cols - 1, e.X / _cw));
             int row = Math.Max(0, Math.Min(Rows - 1, e.Y / _ch));
@@ -677,7 +676,7 @@ namespace Obdara
             base.OnMouseDown(e);
             Focus();
             if (e.Button == MouseButtons.Left)
-            { Cellat(e, out _ar, out _ac); _br = _ar; _bc = _ac; _sel = false; _selecting = true; Invalidate(); }
+            { CellAt(e, out _ar, out _ac); _br = _ar; _bc = _ac; _sel = false; _selecting = true; Invalidate(); }
             else if (e.Button == MouseButtons.Right)
             {
                 if (_sel) { CopySelection(); _sel = false; Invalidate(); }
@@ -688,7 +687,7 @@ namespace Obdara
         {
             base.OnMouseMove(e);
             if (!_selecting) return;
-            Cellat(e, out _br, out _bc);
+            CellAt(e, out _br, out _bc);
             _sel = _br != _ar || _bc != _ac;
             Invalidate();
         }
