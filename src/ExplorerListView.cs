@@ -205,7 +205,7 @@ namespace Obdara
                     if (icon != null) g.DrawImage(icon, iconBounds.Left, iconBounds.Top + (iconBounds.Height - icon.Height) / 2, icon.Width, icon.Height);
                 }
                 var labelRect = Rectangle.FromLTRB(labelBounds.Left, bounds.Top, bounds.Right, bounds.Bottom);
-                TextRenderer.DrawText(g, e.Item.Text, Font, labelRect, fore, tf | TextFormatFlags.Default);
+                TextRenderer.DrawText(g, e.Item.Text, Font, labelRect, fore, tf);
             }
             else
             {

@@ -233,7 +233,7 @@ namespace Obdara
                     Set(it, 0, j.KindText);
                     Set(it, 1, j.SourceText);
                     Set(it, 2, j.DestDir);
-                    Set(it, 3, Percent(j).ToString());
+                    Set(it, ColProgress, Percent(j).ToString());
                     // Queued jobs show blank counts.
                     Set(it, 4, j.State == JobState.Waiting ? "" : (j.DoneFiles + " / " + j.TotalFiles));
                     Set(it, 5, j.State == JobState.Waiting ? "" : (Fmt.Size(j.DoneBytes) + " / " + Fmt.Size(j.TotalBytes)));

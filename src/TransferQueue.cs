@@ -438,10 +438,10 @@ namespace Obdara
             {
                 // The threshold is 256 × 1,048,576 = 268,435,456 bytes; 4096 is
                 // COPY_FILE_NO_BUFFERING.
-                var rc = 0;
+                var cancel = 0;
                 // Big files are copied without system buffering
                 var flags = op.Size > 256 * 1048576L ? 4096u : 0u;
-                if (!Native.CopyFileEx(src, dst, progress, IntPtr.Zero, ref rc, flags))
+                if (!Native.CopyFileEx(src, dst, progress, IntPtr.Zero, ref cancel, flags))
                 {
                     var err = Marshal.GetLastWin32Error();
                     // 1235 comes from a cancel by the progress callback. CancelRequested also
