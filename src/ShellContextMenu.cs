@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
-using GUID = System.Guid;
 
 namespace Obdara
 {
@@ -13,8 +12,8 @@ namespace Obdara
     /// Explorateur.</summary>
     internal sealed class ShellContextMenu : NativeWindow
     {
-        private static GUID IID_IShellFolder = new GUID("000214E6-0000-0000-C000-000000000046");
-        private static GUID IID_IContextMenu = new GUID("000214e4-0000-0000-c000-000000000046");
+        private static Guid IID_IShellFolder = new Guid("000214E6-0000-0000-C000-000000000046");
+        private static Guid IID_IContextMenu = new Guid("000214e4-0000-0000-c000-000000000046");
         /// <summary>
         /// Ids start at 1, so a return of 0 from the popup means nothing was chosen.
         /// </summary>
@@ -37,7 +36,7 @@ namespace Obdara
             // Every parsed absolute PIDL is kept until the end: the child PIDLs point inside them
             // and must stay valid through GetUIObjectOf.
             var abs = new List<IntPtr>();
-            IntPtr folderPidl = IntPtr.Zero;
+            IntPtr folderPtr = IntPtr.Zero;
             try
             {
                 var childPidls = new List<IntPtr>();
@@ -52,14 +51,14 @@ namespace Obdara
                         {
                             // The parent of the first item serves for all items; further parent
                             // references are released at once.
-                            if (folderPidl == IntPtr.Zero) folderPidl = shf; else Marshal.Release(shf);
+                            if (folderPtr == IntPtr.Zero) folderPtr = shf; else Marshal.Release(shf);
                             childPidls.Add(child);
                         }
                     }
                 }
                 // No menu is shown when no path could be parsed and bound.
-                if (folderPidl == IntPtr.Zero || childPidls.Count == 0) return;
-                var iface = (IShellFolder)Marshal.GetObjectForIUnknown(folderPidl);
+                if (folderPtr == IntPtr.Zero || childPidls.Count == 0) return;
+                var iface = (IShellFolder)Marshal.GetObjectForIUnknown(folderPtr);
                 IntPtr cmPtr;
                 // The menu object comes back as a raw pointer holding one reference, which Run
                 // takes over.
@@ -70,7 +69,7 @@ namespace Obdara
             }
             finally
             {
-                if (folderPidl != IntPtr.Zero) Marshal.Release(folderPidl);
+                if (folderPtr != IntPtr.Zero) Marshal.Release(folderPtr);
                 foreach (IntPtr p in abs) Native.ILFree(p);
             }
         }
@@ -78,7 +77,7 @@ namespace Obdara
         /// <summary>Affiche le menu pour l'arrière-plan de la vue (avec Coller...).</summary>
         public void ShowForBackground(IWin32Window owner, string folder, Point screenPt)
         {
-            IntPtr absPidl = IntPtr.Zero, folderPidl = IntPtr.Zero;
+            IntPtr absPidl = IntPtr.Zero, folderPtr = IntPtr.Zero;
             try
             {
                 uint attrs;
@@ -86,9 +85,9 @@ namespace Obdara
                 if (hr != 0) return;
                 // The background menu comes from the folder's view object rather than from an
                 // item.
-                hr = Native.SHBindToObject(IntPtr.Zero, absPidl, IntPtr.Zero, ref IID_IShellFolder, out folderPidl);
+                hr = Native.SHBindToObject(IntPtr.Zero, absPidl, IntPtr.Zero, ref IID_IShellFolder, out folderPtr);
                 if (hr != 0) return;
-                var iface = (IShellFolder)Marshal.GetObjectForIUnknown(folderPidl);
+                var iface = (IShellFolder)Marshal.GetObjectForIUnknown(folderPtr);
                 IntPtr cmPtr;
                 hr = iface.CreateViewObject(owner.Handle, ref IID_IContextMenu, out cmPtr);
                 Marshal.ReleaseComObject(iface);
@@ -97,7 +96,7 @@ namespace Obdara
             }
             finally
             {
-                if (folderPidl != IntPtr.Zero) Marshal.Release(folderPidl);
+                if (folderPtr != IntPtr.Zero) Marshal.Release(folderPtr);
                 if (absPidl != IntPtr.Zero) Native.ILFree(absPidl);
             }
         }
@@ -128,7 +127,7 @@ namespace Obdara
                 finally { ReleaseHandle(); }
                 if (cmd <= 0) return;
                 // Back to an offset from CMD_FIRST: for example, returned id 5 becomes 4.
-                uint id = (uint)(cmd - 1);
+                uint id = (uint)cmd - CMD_FIRST;
                 // nom du verbe (ex. "rename") pour permettre le renommage inline par l'application
                 string verb = null;
                 try
