@@ -97,14 +97,14 @@ namespace Obdara
                     // waiting for that signal.
                     menu.Items.Add(Lang.T("Désactiver le double-clic sur le Bureau", "Disable desktop double-click"), null,
                         delegate { Set(false); app.ExitThread(); });
-                    NotifyIcon region = new NotifyIcon();
-                    region.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
-                    region.Text = Lang.T("Obdara : double-clic sur le Bureau", "Obdara: desktop double-click");
-                    region.ContextMenuStrip = menu;
-                    region.Visible = true;
-                    using (region)
+                    NotifyIcon tray = new NotifyIcon();
+                    tray.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+                    tray.Text = Lang.T("Obdara : double-clic sur le Bureau", "Obdara: desktop double-click");
+                    tray.ContextMenuStrip = menu;
+                    tray.Visible = true;
+                    using (tray)
                     {
-                        region.DoubleClick += delegate { Open(); };
+                        tray.DoubleClick += delegate { Open(); };
                         IntPtr desktop = IntPtr.Zero;
                         // Delay after the second click before the selection is checked, so
                         // Explorer has already handled a double-click on an icon.
@@ -161,7 +161,7 @@ namespace Obdara
                             {
                                 UnhookWindowsHookEx(hook); GC.KeepAlive(proc);
                                 using (ManualResetEvent done = new ManualResetEvent(false)) { wait.Unregister(done); done.WaitOne(); }
-                                region.Visible = false;
+                                tray.Visible = false;
                             }
                         }
                         finally { check.Dispose(); }
@@ -179,7 +179,7 @@ namespace Obdara
             // accepted, but the window under the point is what gets returned.
             IntPtr view = ClassOf(window) == "SysListView32" ? GetParent(window) : window;
             if (ClassOf(view) != "SHELLDLL_DefView") return IntPtr.Zero;
-            string owner = ClassOf(GetAncestor(view, 2));     // GA_ROOTOWNER : Progman ou WorkerW
+            string owner = ClassOf(GetAncestor(view, 2));     // GA_ROOT : Progman ou WorkerW
             return owner == "Progman" || owner == "WorkerW" ? window : IntPtr.Zero;
         }
 
