@@ -71,7 +71,7 @@ namespace Obdara
         {
             b.DropDownItems.Clear();
             var items = PathHistory.Items;
-            foreach (string p in items) { string path = p; b.DropDownItems.Add(new ToolStripMenuItem(p, null, (s, e) => PathTyped?.Invoke(path))); }
+            foreach (string p in items) b.DropDownItems.Add(new ToolStripMenuItem(p, null, (s, e) => PathTyped?.Invoke(p)));
             // With no history, the separator and "Clear history" are left out.
             if (items.Count == 0) { b.DropDownItems.Add(new ToolStripMenuItem(Lang.T("(aucun emplacement saisi)", "(no typed locations)")) { Enabled = false }); return; }
             b.DropDownItems.Add(new ToolStripSeparator());
@@ -189,9 +189,8 @@ namespace Obdara
                 // instead.
                 if (string.IsNullOrEmpty(name)) name = SysIcons.DisplayName(seg);
                 var b = new ToolStripSplitButton(name) { Tag = seg, DisplayStyle = ToolStripItemDisplayStyle.Text };
-                string target = seg;
-                b.ButtonClick += (s, e) => NavigateRequested?.Invoke(target);
-                b.DropDownOpening += (s, e) => FillChildren(b, target);
+                b.ButtonClick += (s, e) => NavigateRequested?.Invoke(seg);
+                b.DropDownOpening += (s, e) => FillChildren(b, seg);
                 // The drop-down needs an item to open. It is cleared and refilled on every open,
                 // so the list stays current.
                 b.DropDownItems.Add("…");                      // placeholder, replaced on open
@@ -258,9 +257,9 @@ namespace Obdara
         void FillRoots(ToolStripDropDownItem b)
         {
             b.DropDownItems.Clear();
-            foreach (var (Name, Path) in Places())
-                b.DropDownItems.Add(new ToolStripMenuItem(Name, SysIcons.Bitmap(SysIcons.IconForPath(Path)),
-                    (s, e) => NavigateRequested?.Invoke(Path)));
+            foreach (var (name, path) in Places())
+                b.DropDownItems.Add(new ToolStripMenuItem(name, SysIcons.Bitmap(SysIcons.IconForPath(path)),
+                    (s, e) => NavigateRequested?.Invoke(path)));
             b.DropDownItems.Add(new ToolStripSeparator());
             foreach (var d in DriveInfo.GetDrives())
             {

@@ -225,7 +225,7 @@ internal sealed class PreviewPanel : UserControl
                 // end of a shorter file, means the text is not UTF-8, so the ANSI code page of the
                 // user's culture is used: Encoding.Default is UTF-8 itself under Mono or Windows'
                 // UTF-8 option.
-                if ((n == data.Length ? text.TrimEnd('�') : text).IndexOf('\uFFFD') >= 0)
+                if ((n == data.Length ? text.TrimEnd('\uFFFD') : text).IndexOf('\uFFFD') >= 0)
                     text = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.ANSICodePage).GetString(data, 0, n);
             }
             // CRLF is first folded to LF so existing pairs don't become CR CR LF. Every LF then

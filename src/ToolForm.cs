@@ -69,7 +69,7 @@ namespace Obdara
                 Padding = new Padding(Ui.S(8), Ui.S(8), Ui.S(8), Ui.S(4)) };
             _bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(Ui.S(8)) };
             Status = new Label { Dock = DockStyle.Bottom, Height = Ui.S(22), ForeColor = Ui.TextGray,
-                AutoEllipsis = true, TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
+                AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft,
                 Padding = new Padding(Ui.S(8), 0, 0, 0) };
 
             // Add dans l'ordre décroissant de DockIndex : chaque Fill repose sur la
