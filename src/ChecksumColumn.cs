@@ -26,7 +26,7 @@ namespace Obdara
         private static readonly SemaphoreSlim _one = new SemaphoreSlim(1);
 
         /// <summary>Algorithme utilisé par la colonne : MD5 ou SHA-256.</summary>
-        public static string Algo = "MD5";
+        public static string Algo = Md5;
         public const string Md5 = "MD5";
         public const string Sha256 = "SHA-256";
 

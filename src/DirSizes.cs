@@ -37,7 +37,7 @@ namespace Obdara
         public static DirSize Get(string path)
         {
             DirSize d;
-            return _cache.TryGetValue(Norm(path), out d) ? d : (DirSize)null;
+            return _cache.TryGetValue(Norm(path), out d) ? d : null;
         }
 
         /// <summary>

@@ -141,7 +141,7 @@ namespace Obdara
                     await Task.Run(() =>
                     {
                         IEnumerable<FileRec> all = scope == ScopeComputer
-                            ? (IEnumerable<FileRec>)index.Snapshot()
+                            ? index.Snapshot()
                             : FileSearch.Walk(_folder, scope == ScopeTree, errors, cts.Token);
 
                         var pool = new List<FileRec>();

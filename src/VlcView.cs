@@ -41,7 +41,7 @@ namespace Obdara
         public bool Loaded { get { return _mp != IntPtr.Zero; } }
 
         const int WM_NCHITTEST = 0x0084;
-        public System.Func<Point, bool> PassThrough;
+        public Func<Point, bool> PassThrough;
 
         protected override void WndProc(ref Message m)
         {
@@ -49,8 +49,8 @@ namespace Obdara
             {
                 // WM_NCHITTEST packs screen coordinates as signed 16-bit halves. The cast through
                 // short keeps negative positions on monitors left of or above the primary.
-                Point pt = new Point((int)(short)(m.LParam.ToInt64() & 0xFFFF),
-                                     (int)(short)((m.LParam.ToInt64() >> 16) & 0xFFFF));
+                Point pt = new Point((short)(m.LParam.ToInt64() & 0xFFFF),
+                                     (short)((m.LParam.ToInt64() >> 16) & 0xFFFF));
                 if (PassThrough(pt))
                 {
                     m.Result = (IntPtr)(-1); // HTTRANSPARENT : l'événement remonte au parent

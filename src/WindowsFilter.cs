@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace Obdara
@@ -89,13 +88,13 @@ namespace Obdara
                         if (len == 0) break;
                         // len is set to chars written. Min guards against a count larger than the
                         // buffer.
-                        string text2 = tail + Marshal.PtrToStringUni(buf, (int)Math.Min(len, BUF_CHARS)).TrimEnd('\0');
-                        if (text2.IndexOf(text, StringComparison.CurrentCultureIgnoreCase) >= 0)
+                        string joined = tail + Marshal.PtrToStringUni(buf, (int)Math.Min(len, BUF_CHARS)).TrimEnd('\0');
+                        if (joined.IndexOf(text, StringComparison.CurrentCultureIgnoreCase) >= 0)
                             return true;
                         // The last text.Length chars are carried over so a match split across
                         // reads is still found. For example, "hel" ending one read and "lo"
                         // starting the next matches "hello".
-                        tail = text2.Substring(Math.Max(0, text2.Length - text.Length));
+                        tail = joined.Substring(Math.Max(0, joined.Length - text.Length));
                         if (r == FILTER_S_LAST_TEXT) break;
                     }
                 }
