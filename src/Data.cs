@@ -204,14 +204,12 @@ namespace Obdara
                     }
                     catch (OperationCanceledException) { throw; }
                     catch (Exception ex) { errors++; md5 = sha = ex.Message; }
-                    var m = md5;
-                    var s = sha;
                     // List rows can only be changed on the UI thread, and the comparison is
                     // refreshed as each file completes.
                     BeginInvoke((Action)(() =>
                     {
-                        item.SubItems[2].Text = m;
-                        item.SubItems[3].Text = s;
+                        item.SubItems[2].Text = md5;
+                        item.SubItems[3].Text = sha;
                         Highlight();
                     }));
                 }
