@@ -75,7 +75,6 @@ namespace Obdara
             if (_panes.Count <= 1 || p == null) return;
             int i = _panes.IndexOf(p);
             _panes.Remove(p);
-            _host.Controls.Remove(p);
             if (ReferenceEquals(Current, p))
             {
                 // Clearing Current makes the following Select count as a change. The tab that slid
@@ -83,8 +82,12 @@ namespace Obdara
                 // selects index 1.
                 Current = null;
                 Select(_panes[Math.Min(i, _panes.Count - 1)]);
+                // The keyboard moves while p still holds it: once p is out of the host, the window
+                // no longer has the focus to give.
+                if (p.ContainsFocus) Current.FocusList();
             }
             else UpdateStrip();
+            _host.Controls.Remove(p);
             // Disposed only after it is out of the list, the host and the selection.
             p.Dispose();
         }

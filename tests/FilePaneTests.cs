@@ -76,6 +76,10 @@ namespace Obdara.Tests
             File.SetAttributes(Put(_a, ".h", "h"), FileAttributes.Hidden);
             Start();
             Assert.True(_left.InContent);   // le clavier va à la liste dès le démarrage
+            // un onglet fermé (Ctrl+W) rend le clavier à la liste de celui qui reste
+            Gui.Key(_form, Keys.Control | Keys.N);
+            Gui.Key(_form, Keys.Control | Keys.W);
+            Assert.True(Gui.Active(_form) == _left && _left.InContent);
             // dossiers d'abord, noms dans l'ordre de StrCmpLogicalW ; tailles des dossiers calculées
             Assert.Equal(new[] { "sub", "Zdir", ".h", "a.txt", "file2.txt", "file10.txt" }, Rows(_left));
             Pump(() => Rows(_left, 3)[0] == Fmt.Size(5));
