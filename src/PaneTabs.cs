@@ -139,8 +139,10 @@ namespace Obdara
                     // while its own handler is still running.
                     if (e.Button == MouseButtons.Left && e.Clicks == 2) BeginInvoke(new Action(delegate { CloseTab(p); }));
                 };
-                // A left release selects even on the first click of a double-click.
+                // A left release selects even on the first click of a double-click. A release that
+                // comes after its tab was closed (the second one of a double-click) changes nothing.
                 tb.MouseUp += delegate(object s, MouseEventArgs e) {
+                    if (!_panes.Contains(p)) return;
                     if (e.Button == MouseButtons.Middle) CloseTab(p);
                     else if (e.Button == MouseButtons.Right) TabMenu(p).Show(Cursor.Position);
                     else { Select(p); p.FocusList(); }

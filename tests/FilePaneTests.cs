@@ -23,6 +23,7 @@ namespace Obdara.Tests
         private void Start(string left = null)
         {
             Settings.Set("UpdateCheck", false);
+            Settings.Set("LeftTabs", null);   // un seul onglet à gauche, quoi qu'une autre fenêtre ait laissé
             _form = new MainForm(new[] { left ?? _a, _b });
             _form.Show();
             Pump(() => NetPlaces.ActivePane()?.CurrentPath == (left ?? _a) && NetPlaces.ActivePane().OtherPane()?.CurrentPath == _b);
@@ -79,6 +80,18 @@ namespace Obdara.Tests
             // un onglet fermé (Ctrl+W) rend le clavier à la liste de celui qui reste
             Gui.Key(_form, Keys.Control | Keys.N);
             Gui.Key(_form, Keys.Control | Keys.W);
+            Assert.True(Gui.Active(_form) == _left && _left.InContent);
+            // un double-clic ferme l'onglet (le premier, toujours dans la bande) ; le relâchement
+            // venu après la fermeture ne change rien
+            Gui.Key(_form, Keys.Control | Keys.N);
+            var tabs = (PaneTabs)_left.Parent.Parent;
+            var strip = Gui.Field<ToolStrip>(tabs, "_strip");
+            var tab = strip.Items[0].Bounds;
+            var at = new System.Drawing.Point(tab.Left + tab.Width / 2, tab.Top + tab.Height / 2);
+            Gui.Mouse(strip, at, 0x200, 0x201, 0x202, 0x203);
+            Pump(() => !tabs.Panes.Contains(_left));
+            Gui.Mouse(strip, at, 0x202);
+            _left = tabs.Panes.Single();   // l'onglet de Ctrl+N, sur le même dossier et le même tri
             Assert.True(Gui.Active(_form) == _left && _left.InContent);
             // dossiers d'abord, noms dans l'ordre de StrCmpLogicalW ; tailles des dossiers calculées
             Assert.Equal(new[] { "sub", "Zdir", ".h", "a.txt", "file2.txt", "file10.txt" }, Rows(_left));

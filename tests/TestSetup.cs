@@ -86,12 +86,16 @@ namespace Obdara.Tests
         }
 
         /// <summary>Un clic gauche en un point du contrôle (WM_LBUTTONDOWN puis WM_LBUTTONUP).</summary>
-        internal static void Click(Control c, Point p)
+        internal static void Click(Control c, Point p) => Mouse(c, p, 0x201, 0x202);
+
+        /// <summary>Des messages de souris en un point du contrôle, bouton gauche enfoncé pour
+        /// WM_LBUTTONDOWN (0x201) et WM_LBUTTONDBLCLK (0x203).</summary>
+        internal static void Mouse(Control c, Point p, params int[] messages)
         {
             var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
             var at = (IntPtr)((p.Y << 16) | p.X);
-            foreach (int m in new[] { 0x201, 0x202 })
-                wndProc.Invoke(c, new object[] { Message.Create(c.Handle, m, (IntPtr)(m == 0x201 ? 1 : 0), at) });
+            foreach (int m in messages)
+                wndProc.Invoke(c, new object[] { Message.Create(c.Handle, m, (IntPtr)(m == 0x201 || m == 0x203 ? 1 : 0), at) });
         }
     }
 }
